@@ -1,0 +1,109 @@
+using Microsoft.Win32;
+using System;
+using System.Collections.Generic;
+
+namespace InstInterface.InstallerActions
+{
+    /// <summary>
+    /// Removes the product's catalog and uninstall entries. Each existing key is dumped first so
+    /// Undo can restore it.
+    /// </summary>
+    public class UnregisterProductAction : InstInterface.InstallerAction
+    {
+        private ProductDescription updated;
+        private List<RegistryUtilities.RegKeyDump> keyDumps = new List<RegistryUtilities.RegKeyDump>();
+
+        public UnregisterProductAction()
+          : base()
+        {
+        }
+
+        public ProductDescription Updated
+        {
+            get
+            {
+                return this.updated;
+            }
+            set
+            {
+                this.updated = value;
+            }
+        }
+
+        public override string Name
+        {
+            get
+            {
+                return "descUnregisterProduct";
+            }
+        }
+
+        public override bool Do()
+        {
+            // Updated, when set, takes precedence over the current product's description.
+            ProductDescription productDescription = this.Updated ?? Product.ProductDescription;
+            // With OldInstallStyle, both keys are the bare product name and no template is used.
+            string subkey1 = productDescription.OldInstallStyle
+                ? productDescription.Name
+                : string.Format("keyUninstall_template",
+                    (object)productDescription.Name, (object)productDescription.Locale,
+                    (object)productDescription.Version);
+            string subkey2 = productDescription.OldInstallStyle
+                ? productDescription.Name
+                : string.Format("keyCatalogRegister_template",
+                    (object)productDescription.Locale, (object)productDescription.Name,
+                    (object)productDescription.Version);
+            // The dumps are cleared so a repeated Do never restores keys from an earlier run.
+            this.keyDumps.Clear();
+            try
+            {
+                using (RegistryKey registryKey1 =
+                    Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" +
+                                                    productDescription.Manufacturer, true))
+                {
+                    // A missing key adds no dump, so Undo restores only what existed.
+                    using (RegistryKey registryKey2 = registryKey1.OpenSubKey(subkey2))
+                    {
+                        if (registryKey2 != null)
+                            this.keyDumps.Add(RegistryUtilities.DumpKey(registryKey2));
+                    }
+                    // The first failure stops the remaining deletions and is logged, and Do still
+                    // returns true. Processor must be set before Do.
+                    registryKey1.DeleteSubKeyTree(subkey2);
+                }
+                using (RegistryKey registryKey1 =
+                    Registry.CurrentUser.OpenSubKey("keySoftwareMicrosoftWindowsCurrentVersionUninstall",
+                        true))
+                {
+                    using (RegistryKey registryKey2 = registryKey1.OpenSubKey(subkey1))
+                    {
+                        if (registryKey2 != null)
+                            this.keyDumps.Add(RegistryUtilities.DumpKey(registryKey2));
+                    }
+                    registryKey1.DeleteSubKey(subkey1);
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Write("info" + this.Name + "error" + ex.ToString(), ex);
+            }
+            this.Processor.ReportProgress("descUnregisterProduct", this.StartPercent, true);
+            return true;
+        }
+
+        public override void Undo()
+        {
+            try
+            {
+                // Restores keys in the order they were dumped. A failure stops the remaining
+                // restores and is only logged.
+                foreach (RegistryUtilities.RegKeyDump reg in this.keyDumps)
+                    RegistryUtilities.RestoreKey(reg);
+            }
+            catch (Exception ex)
+            {
+                Logger.Write("info" + this.Name + "error" + ex.ToString(), ex);
+            }
+        }
+    }
+}
