@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using InstInterface.Interfaces;
 
 namespace InstInterface.InstallerActions
 {
@@ -41,14 +40,12 @@ namespace InstInterface.InstallerActions
                 if (ShortcutsForCreate == null) return true;
                 foreach (var sc in ShortcutsForCreate)
                 {
-                    if (sc.Destination == ShortcutDestinationEnum.Desktop)
+                    if (sc.Destination == ShortcutDestinationEnum.Desctop)
                     {
                         var desktopDir = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
 
-                        // WScript.Shell is created from its CLSID at runtime, so it needs the
-                        // shell automation COM server registered on the machine.
-                        var shell = (IWshRuntimeLibrary.WshShell)Activator.CreateInstance(Type.GetTypeFromCLSID(
-                            new Guid("F935DC21-1CF0-11D0-ADB9-00C04FD58A0B")));
+                        // The Windows Script Host shell object (the WScript.Shell coclass).
+                        var shell = new IWshRuntimeLibrary.WshShell();
 
                         var windowsAppLink = desktopDir + "\\" + (sc.Name + ".lnk");
                         var shortCut = (IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(windowsAppLink);
@@ -77,8 +74,7 @@ namespace InstInterface.InstallerActions
                             _lsfiFileList.Add(new DirectoryInfo(progDir));
                         }
 
-                        var shell = (IWshRuntimeLibrary.WshShell)Activator.CreateInstance(Type.GetTypeFromCLSID(
-                            new Guid("F935DC21-1CF0-11D0-ADB9-00C04FD58A0B")));
+                        var shell = new IWshRuntimeLibrary.WshShell();
 
                         var windowsAppLink = progDir + "\\" + (sc.Name + ".lnk");
                         var shortCut = (IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(windowsAppLink);

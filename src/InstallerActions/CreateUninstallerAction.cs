@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using InstInterface.Interfaces;
 
 namespace InstInterface.InstallerActions
 {

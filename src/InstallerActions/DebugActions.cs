@@ -1,5 +1,4 @@
 using System.Threading;
-using InstInterface.Interfaces;
 
 namespace InstInterface.InstallerActions
 {

@@ -7,7 +7,7 @@ namespace InstInterface.InstallerActions
     /// Registers every file in FileList on Do and unregisters the same list on Undo. The list must
     /// stay unchanged between the two calls.
     /// </summary>
-    public class RegisterFilesAction : InstInterface.InstallerAction
+    public class RegisterFilesAction : InstallerAction
     {
         private List<FileSystemInfo> fileList;
 

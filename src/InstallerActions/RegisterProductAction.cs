@@ -10,7 +10,7 @@ namespace InstInterface.InstallerActions
     /// manufacturer's Uninstall subkey, and an uninstall entry holds the display name, uninstaller
     /// path and optional links.
     /// </summary>
-    public class RegisterProductAction : InstInterface.InstallerAction
+    public class RegisterProductAction : InstallerAction
     {
         public RegisterProductAction()
           : base()

@@ -8,7 +8,7 @@ namespace InstInterface.InstallerActions
     /// <summary>
     /// Deletes the listed files first, then the listed folders. Undo restores nothing.
     /// </summary>
-    public class RemoveFilesAction : InstInterface.InstallerAction
+    public class RemoveFilesAction : InstallerAction
     {
         private int currentPercent;
         private List<FileSystemInfo> pathList;

@@ -5,7 +5,7 @@ namespace InstInterface.InstallerActions
     /// <summary>
     /// Writes FileContent to SavePath, replacing any existing file there. Undo deletes that path.
     /// </summary>
-    public class SaveFileAction : InstInterface.InstallerAction
+    public class SaveFileAction : InstallerAction
     {
         private string savePath;
         private byte[] fileContent;

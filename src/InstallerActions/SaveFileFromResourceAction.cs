@@ -8,7 +8,7 @@ namespace InstInterface.InstallerActions
     /// Writes an embedded resource to FilePath and can register the written file. Undo deletes the
     /// file and unregisters it.
     /// </summary>
-    public class SaveFileFromResourceAction : InstInterface.InstallerAction
+    public class SaveFileFromResourceAction : InstallerAction
     {
         private string resourceName;
         private string filePath;

@@ -7,7 +7,7 @@ namespace InstInterface.InstallerActions
     /// For each license, queues a save, an extract and a marker step into one composite action and
     /// runs them. All licenses share this action's progress range.
     /// </summary>
-    public class SetLicensesAction : InstInterface.InstallerAction
+    public class SetLicensesAction : InstallerAction
     {
         private List<ILicense> licenses;
         private string customInstallDir;

@@ -8,7 +8,7 @@ namespace InstInterface.InstallerActions
     /// Removes the product's catalog and uninstall entries. Each existing key is dumped first so
     /// Undo can restore it.
     /// </summary>
-    public class UnregisterProductAction : InstInterface.InstallerAction
+    public class UnregisterProductAction : InstallerAction
     {
         private ProductDescription updated;
         private List<RegistryUtilities.RegKeyDump> keyDumps = new List<RegistryUtilities.RegKeyDump>();

@@ -10,7 +10,7 @@ namespace InstInterface.InstallerActions
     /// It then copies either the whole file or the chosen node texts and attributes into the
     /// target.
     /// </summary>
-    public class XmlImportSettingsAction : InstInterface.InstallerAction
+    public class XmlImportSettingsAction : InstallerAction
     {
         private readonly List<XmlImportSettingsAction.XmlImportConf> importList =
             new List<XmlImportSettingsAction.XmlImportConf>();

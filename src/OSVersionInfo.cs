@@ -1,0 +1,21 @@
+using System;
+
+namespace InstInterface
+{
+	/// <summary>
+	/// Bitness of the operating system.
+	/// </summary>
+	public static class OSVersionInfo
+	{
+		public enum SoftwareArchitecture
+		{
+			Bit32,
+			Bit64
+		}
+
+		public static SoftwareArchitecture OSBits
+		{
+			get { return Environment.Is64BitOperatingSystem ? SoftwareArchitecture.Bit64 : SoftwareArchitecture.Bit32; }
+		}
+	}
+}
