@@ -36,7 +36,7 @@ namespace InstInterface
 			// in order.
 			var registerAction = new RegisterProductAction() { StartPercent = 0 };
 			var extractFileAction = new ExtractFilesAction() { StartPercent = 10, NeedRegister = true, ArchivePath = SourceArchiveName, TargetDir = InstructionProcessor.InstallPath + @"\" + this.ProductDescription.Name + @"\" };
-			var createUninstallerAction = new CreateUninstallerAction() { StartPercent = 90, UninstallDllName = SelfDllName };
+			var createUninstallerAction = new CreateUninstallerAction() { StartPercent = 90, UninstallDllName = SelfDllName, UninstallResourceName = SelfDllName };
 
 			result.Add(registerAction);
 			result.Add(extractFileAction);

@@ -260,7 +260,7 @@ namespace InstInterface.InstallerActions
         /// </summary>
         private static bool IsInsideFolder(string path, string folder)
         {
-            string root = Path.GetFullPath(folder).TrimEnd('\\', '/') + @"\";
+            string root = Path.GetFullPath(folder).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             return Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
 
@@ -331,17 +331,10 @@ namespace InstInterface.InstallerActions
                     : StartPercent;
                 Processor.ReportProgress(Resources.DeletingFile + Path.GetFileName(fileList[i].Name) + "...", beforePercent, false);
             }
-            // Orders by path depth, and at equal depth by files left; no order here puts deeper
-            // folders before their parents.
+            // Longest paths first, so deeper folders are deleted before their parents.
             dirList.Sort(delegate(DirectoryInfo info1, DirectoryInfo info2)
             {
-                int level1 = info1.FullName.Split('\\').Length;
-                int level2 = info2.FullName.Split('\\').Length;
-                if (level1 == level2)
-                {
-                    return info1.GetFiles().Length.CompareTo(info2.GetFiles().Length);
-                }
-                return level1.CompareTo(level2);
+                return info2.FullName.Length.CompareTo(info1.FullName.Length);
             });
             for (int j = 0; j < dirList.Count; j++)
             {

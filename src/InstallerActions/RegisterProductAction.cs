@@ -29,17 +29,17 @@ namespace InstInterface.InstallerActions
         {
             try
             {
-                string subkey = string.Format("keyUninstall_template", (object)Product.ProductDescription.Name, (object)Product.ProductDescription.Locale, (object)Product.ProductDescription.Version);
+                string subkey = string.Format(Resources.keyUninstall_template, (object)Product.ProductDescription.Name, (object)Product.ProductDescription.Locale, (object)Product.ProductDescription.Version);
                 // The install path gets a trailing backslash so file names can be appended
                 // directly. For example, "C:\Prog" becomes "C:\Prog\", and the uninstaller path is
                 // that plus its file name.
-                string str1 = string.Format("valueDisplayString_template", this.Processor.InstallPath.EndsWith("\\") ? (object)this.Processor.InstallPath : (object)(this.Processor.InstallPath + "\\"), (object)Product.ProductDescription.Locale, (object)Product.ProductDescription.Name, (object)Product.ProductDescription.Version);
-                string name = string.Format("keyCatalogRegister_template", (object)Product.ProductDescription.Locale, (object)Product.ProductDescription.Name, (object)Product.ProductDescription.Version);
+                string str1 = string.Format(Resources.valueDisplayString_template, this.Processor.InstallPath.EndsWith("\\") ? (object)this.Processor.InstallPath : (object)(this.Processor.InstallPath + "\\"), (object)Product.ProductDescription.Locale, (object)Product.ProductDescription.Name, (object)Product.ProductDescription.Version);
+                string name = string.Format(Resources.keyCatalogRegister_template, (object)Product.ProductDescription.Locale, (object)Product.ProductDescription.Name, (object)Product.ProductDescription.Version);
                 this.Processor.ReportProgress("descWriteUninstall", this.StartPercent, true);
                 string[] subKeyNames;
                 // This key is only read for its subkey names and is closed before the writable
                 // handles below are opened.
-                using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("keySoftwareMicrosoftWindowsCurrentVersionUninstall"))
+                using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(Resources.keySoftwareMicrosoftWindowsCurrentVersionUninstall))
                 {
                     subKeyNames = registryKey.GetSubKeyNames();
                 }
@@ -61,7 +61,7 @@ namespace InstInterface.InstallerActions
                     }
                     try
                     {
-                        using (RegistryKey registryKey2 = Registry.CurrentUser.OpenSubKey("keySoftwareMicrosoftWindowsCurrentVersionUninstall", true))
+                        using (RegistryKey registryKey2 = Registry.CurrentUser.OpenSubKey(Resources.keySoftwareMicrosoftWindowsCurrentVersionUninstall, true))
                             registryKey2.DeleteSubKey(subkey);
                     }
                     catch (Exception ex)
@@ -72,29 +72,29 @@ namespace InstInterface.InstallerActions
                     // overwritten in place.
                     using (RegistryKey registryKey2 = registryKey.CreateSubKey(name))
                     {
-                        registryKey2.SetValue("valueProductType", (object)Product.ProductDescription.TypeID);
-                        registryKey2.SetValue("valueProductVersion", (object)Product.ProductDescription.Version);
-                        registryKey2.SetValue("valueProductLocale", (object)Product.ProductDescription.Locale);
+                        registryKey2.SetValue(Resources.valueProductType, (object)Product.ProductDescription.TypeID);
+                        registryKey2.SetValue(Resources.valueProductVersion, (object)Product.ProductDescription.Version);
+                        registryKey2.SetValue(Resources.valueProductLocale, (object)Product.ProductDescription.Locale);
                         // This is the Int64 from DateTime.ToBinary. Readers must decode it with
                         // DateTime.FromBinary, not as ticks or a date string.
-                        registryKey2.SetValue("valueBuildDate", (object)Product.ProductDescription.BuildDate.ToBinary());
-                        registryKey2.SetValue("valueBuildId", (object)Product.ProductDescription.BuildId);
-                        registryKey2.SetValue("valueInstallDir", (object)str1);
+                        registryKey2.SetValue(Resources.valueBuildDate, (object)Product.ProductDescription.BuildDate.ToBinary());
+                        registryKey2.SetValue(Resources.valueBuildId, (object)Product.ProductDescription.BuildId);
+                        registryKey2.SetValue(Resources.valueInstallDir, (object)str1);
                         // SaleId is written only when it has non-whitespace text, so readers must
                         // allow the value to be missing.
                         if (!string.IsNullOrWhiteSpace(Product.SaleId))
-                            registryKey2.SetValue("valueSaleId", (object)Product.SaleId);
+                            registryKey2.SetValue(Resources.valueSaleId, (object)Product.SaleId);
                     }
                 }
-                using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("keyUninstallRoot"))
+                using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(Resources.keyUninstallRoot))
                 {
                     subKeyNames = registryKey.GetSubKeyNames();
                     // The uninstall root is created when missing, so the product entry below
                     // always has a parent.
-                    using (RegistryKey registryKey1 = (new List<string>((IEnumerable<string>)subKeyNames).Contains("keyMicrosoftWindows")
-                                                      ? Registry.CurrentUser.OpenSubKey("keySoftwareMicrosoftWindowsCurrentVersionUninstall", true)
+                    using (RegistryKey registryKey1 = (new List<string>((IEnumerable<string>)subKeyNames).Contains(Resources.keyMicrosoftWindows)
+                                                      ? Registry.CurrentUser.OpenSubKey(Resources.keySoftwareMicrosoftWindowsCurrentVersionUninstall, true)
                                                       :
-                                                      Registry.CurrentUser.CreateSubKey("keySoftwareMicrosoftWindowsCurrentVersionUninstall")))
+                                                      Registry.CurrentUser.CreateSubKey(Resources.keySoftwareMicrosoftWindowsCurrentVersionUninstall)))
                     {
                         using (RegistryKey registryKey2 = (new List<string>((IEnumerable<string>)
                                                              registryKey1.GetSubKeyNames()).Contains(subkey)
@@ -102,25 +102,25 @@ namespace InstInterface.InstallerActions
                                                           : registryKey1.CreateSubKey(subkey)))
                         {
                             // The display name is the entry's own subkey name.
-                            registryKey2.SetValue("valueDisplayName", (object)subkey, RegistryValueKind.String);
-                            registryKey2.SetValue("valueInstallLocation", (object)str1);
+                            registryKey2.SetValue(Resources.valueDisplayName, (object)subkey, RegistryValueKind.String);
+                            registryKey2.SetValue(Resources.valueInstallLocation, (object)str1);
                             // This relies on the trailing backslash added to the install path
                             // above.
-                            registryKey2.SetValue("valueUninstallString", (object)(str1 + "uninstExeFileName"), RegistryValueKind.String);
+                            registryKey2.SetValue(Resources.valueUninstallString, (object)(str1 + Resources.uninstExeFileName), RegistryValueKind.String);
                             if (!string.IsNullOrEmpty(subkey))
-                                registryKey2.SetValue("valueDisplayVersion", (object)Product.ProductDescription.Version, RegistryValueKind.String);
+                                registryKey2.SetValue(Resources.valueDisplayVersion, (object)Product.ProductDescription.Version, RegistryValueKind.String);
                             if (!string.IsNullOrEmpty(Product.ProductDescription.Manufacturer))
-                                registryKey2.SetValue("valuePublisher", (object)Product.ProductDescription.Manufacturer, RegistryValueKind.String);
+                                registryKey2.SetValue(Resources.valuePublisher, (object)Product.ProductDescription.Manufacturer, RegistryValueKind.String);
                             // The icon path is built from the install folder, and the icon value
                             // is written only when an icon name is set.
                             if (Product.ProductDescription.UninstallIconName != null)
-                                registryKey2.SetValue("valueDisplayIcon", (object)(str1 + Product.ProductDescription.UninstallIconName), RegistryValueKind.String);
+                                registryKey2.SetValue(Resources.valueDisplayIcon, (object)(str1 + Product.ProductDescription.UninstallIconName), RegistryValueKind.String);
                             if (!string.IsNullOrEmpty(Product.ProductDescription.HelpLink))
-                                registryKey2.SetValue("valueHelpLink", (object)Product.ProductDescription.HelpLink);
+                                registryKey2.SetValue(Resources.valueHelpLink, (object)Product.ProductDescription.HelpLink);
                             if (!string.IsNullOrEmpty(Product.ProductDescription.URLInfoAbout))
-                                registryKey2.SetValue("valueURLInfoAbout", (object)Product.ProductDescription.URLInfoAbout);
+                                registryKey2.SetValue(Resources.valueURLInfoAbout, (object)Product.ProductDescription.URLInfoAbout);
                             if (!string.IsNullOrEmpty(Product.ProductDescription.URLUpdateInfo))
-                                registryKey2.SetValue("valueURLUpdateInfo", (object)Product.ProductDescription.URLUpdateInfo);
+                                registryKey2.SetValue(Resources.valueURLUpdateInfo, (object)Product.ProductDescription.URLUpdateInfo);
                         }
                     }
                 }
@@ -142,11 +142,11 @@ namespace InstInterface.InstallerActions
         {
             try
             {
-                string subkey = string.Format("keyUninstall_template", (object)Product.ProductDescription.Name, (object)Product.ProductDescription.Version);
-                string name = string.Format("keyCatalogRegister_template", (object)Product.ProductDescription.Locale, (object)Product.ProductDescription.Name, (object)Product.ProductDescription.Version);
+                string subkey = string.Format(Resources.keyUninstall_template, (object)Product.ProductDescription.Name, (object)Product.ProductDescription.Locale, (object)Product.ProductDescription.Version);
+                string name = string.Format(Resources.keyCatalogRegister_template, (object)Product.ProductDescription.Locale, (object)Product.ProductDescription.Name, (object)Product.ProductDescription.Version);
                 using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + Product.ProductDescription.Manufacturer, true))
                     registryKey.DeleteSubKeyTree(name);
-                using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("keySoftwareMicrosoftWindowsCurrentVersionUninstall", true))
+                using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(Resources.keySoftwareMicrosoftWindowsCurrentVersionUninstall, true))
                     registryKey.DeleteSubKey(subkey);
             }
             catch (Exception ex)

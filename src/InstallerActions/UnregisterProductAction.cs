@@ -45,12 +45,12 @@ namespace InstInterface.InstallerActions
             // With OldInstallStyle, both keys are the bare product name and no template is used.
             string subkey1 = productDescription.OldInstallStyle
                 ? productDescription.Name
-                : string.Format("keyUninstall_template",
+                : string.Format(Resources.keyUninstall_template,
                     (object)productDescription.Name, (object)productDescription.Locale,
                     (object)productDescription.Version);
             string subkey2 = productDescription.OldInstallStyle
                 ? productDescription.Name
-                : string.Format("keyCatalogRegister_template",
+                : string.Format(Resources.keyCatalogRegister_template,
                     (object)productDescription.Locale, (object)productDescription.Name,
                     (object)productDescription.Version);
             // The dumps are cleared so a repeated Do never restores keys from an earlier run.
@@ -72,7 +72,7 @@ namespace InstInterface.InstallerActions
                     registryKey1.DeleteSubKeyTree(subkey2);
                 }
                 using (RegistryKey registryKey1 =
-                    Registry.CurrentUser.OpenSubKey("keySoftwareMicrosoftWindowsCurrentVersionUninstall",
+                    Registry.CurrentUser.OpenSubKey(Resources.keySoftwareMicrosoftWindowsCurrentVersionUninstall,
                         true))
                 {
                     using (RegistryKey registryKey2 = registryKey1.OpenSubKey(subkey1))

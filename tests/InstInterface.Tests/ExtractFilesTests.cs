@@ -1,0 +1,45 @@
+using System.IO;
+using Xunit;
+
+namespace InstInterface.Tests
+{
+    public class ExtractFilesTests
+    {
+        private readonly string folder = TestData.NewFolder("extract");
+        private readonly RecordingProcessor processor = new RecordingProcessor();
+
+        private InstallerActions.ExtractFilesAction Extract(params string[] namesAndTexts)
+        {
+            File.WriteAllBytes(folder + "data.zip", TestData.Zip(namesAndTexts));
+            return new InstallerActions.ExtractFilesAction
+            {
+                ArchivePath = folder + "data.zip",
+                TargetDir = folder + @"target\",
+                Processor = processor,
+                EndPercent = 100
+            };
+        }
+
+        [Fact]
+        public void UndoRemovesNestedFoldersItCreated()
+        {
+            var action = Extract("a.txt", "a", "sub/", "", "sub/deeper/", "", "sub/deeper/b.txt", "b");
+            Assert.True(action.Do());
+            Assert.Equal("b", File.ReadAllText(folder + @"target\sub\deeper\b.txt"));
+
+            action.Undo();
+
+            Assert.False(Directory.Exists(folder + "target"));
+        }
+
+        [Fact]
+        public void EntryOutsideTargetFolderIsRefused()
+        {
+            var action = Extract("../evil.txt", "x");
+
+            Assert.False(action.Do());
+            Assert.NotEmpty(processor.Errors);
+            Assert.False(File.Exists(folder + "evil.txt"));
+        }
+    }
+}

@@ -1,0 +1,227 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Resources;
+using System.Text;
+using InstInterface.InstallerActions;
+using InstInterface.Requirements;
+using Microsoft.CSharp;
+using Microsoft.Win32;
+
+namespace InstInterface.Tests
+{
+    /// <summary>
+    /// The host's side in tests: records every progress line, error and the final result.
+    /// </summary>
+    public class RecordingProcessor : IProductInstallInstructionProcessor
+    {
+        public readonly List<int> Progress = new List<int>();
+        public readonly List<string> Messages = new List<string>();
+        public readonly List<string> Errors = new List<string>();
+        public bool? Done;
+
+        public string InstallPath { get; set; }
+        public string ChosenPath { get; set; }
+        public bool IsAbortedByUser { get; set; }
+
+        public void ReportProgress(string operationName, int progressState, bool writeToLog = true)
+        {
+            Messages.Add(operationName);
+            Progress.Add(progressState);
+        }
+
+        public void InstallProcessError(string errorTitle, string errorMessage)
+        {
+            Errors.Add(errorTitle + " " + errorMessage);
+        }
+
+        public void InstallProcessDone(bool isSuccess)
+        {
+            Done = isSuccess;
+        }
+    }
+
+    public class TestProduct : SimpleInstallInstruction
+    {
+        public const string Manufacturer = "InstTestSoft";
+        public const string UninstallerResource = "Uninstaller";
+
+        private readonly ProductDescription description = new ProductDescription
+        {
+            Manufacturer = Manufacturer,
+            Name = "Prod",
+            TypeID = "T1",
+            Version = "2.0",
+            BuildDate = new DateTime(2026, 1, 2),
+            BuildId = "202601020000",
+            Locale = "ru"
+        };
+
+        public TestProduct(RecordingProcessor processor, string archive = null)
+        {
+            InstructionProcessor = processor;
+            SourceArchiveName = archive;
+            SelfDllName = UninstallerResource;
+            NeededShortcuts = NeededShortcutsEnum.Desctop;
+            ShortcutTargetFile = "a.txt";
+        }
+
+        public override ProductDescription ProductDescription
+        {
+            get { return description; }
+        }
+
+        public override string ProductAppDataPath
+        {
+            get { return null; }
+        }
+
+        public override List<ProductRequirement> GetRequirements()
+        {
+            return new List<ProductRequirement>();
+        }
+
+        public override RunAfterProcessDesc GetRunAfterProcess()
+        {
+            return null;
+        }
+
+        protected override List<InstallerAction> ReinstallActions()
+        {
+            return new List<InstallerAction>();
+        }
+
+        public static string CatalogKey
+        {
+            get { return @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + Manufacturer + @"\ru\Prod\2.0"; }
+        }
+
+        public const string UninstallEntry = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Prod ru 2.0";
+    }
+
+    /// <summary>
+    /// Test data made at run time under a temp folder, with Windows-style paths.
+    /// </summary>
+    public static class TestData
+    {
+        public const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
+
+        /// <summary>An empty folder \tmp\inst-test\name\ (Windows-style, with a trailing backslash).</summary>
+        public static string NewFolder(string name)
+        {
+            string folder = @"\tmp\inst-test\" + name + @"\";
+            if (Directory.Exists(folder))
+            {
+                Directory.Delete(folder, true);
+            }
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        public static string Unix(string path)
+        {
+            return Path.GetFullPath(path);
+        }
+
+        public static byte[] Zip(params string[] namesAndTexts)
+        {
+            using (var stream = new MemoryStream())
+            {
+                using (var archive = new ZipArchive(stream, ZipArchiveMode.Create))
+                {
+                    for (int i = 0; i < namesAndTexts.Length; i += 2)
+                    {
+                        using (var writer = new StreamWriter(archive.CreateEntry(namesAndTexts[i]).Open()))
+                        {
+                            writer.Write(namesAndTexts[i + 1]);
+                        }
+                    }
+                }
+                return stream.ToArray();
+            }
+        }
+
+        public static byte[] UninstallerZip()
+        {
+            return Zip("Uninstall.exe", "exe", "Uninstall.dll", "dll", "start.pdb", "pdb");
+        }
+
+        /// <summary>Creates what every Windows machine holds and the code opens without creating.</summary>
+        public static void PrepareRegistry()
+        {
+            Registry.CurrentUser.CreateSubKey(UninstallKey).Close();
+        }
+
+        public static void CleanRegistry()
+        {
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(UninstallKey, true))
+            {
+                key.DeleteSubKeyTree(TestProduct.Manufacturer, false);
+                key.DeleteSubKeyTree("Prod ru 2.0", false);
+            }
+        }
+
+        public static string[] FileList()
+        {
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(TestProduct.CatalogKey + @"\Files"))
+            {
+                return File.ReadAllLines((string)key.GetValue(null));
+            }
+        }
+
+        private static int counter;
+
+        /// <summary>
+        /// Compiles C# source with CodeDom into an assembly (a .exe when it has a Main), embedding
+        /// the given resource files.
+        /// </summary>
+        public static string Compile(string source, string outputPath, params string[] resources)
+        {
+            var parameters = new CompilerParameters
+            {
+                GenerateExecutable = source.Contains("static int Main") || source.Contains("static void Main"),
+                OutputAssembly = outputPath
+            };
+            parameters.ReferencedAssemblies.Add("System.dll");
+            parameters.EmbeddedResources.AddRange(resources);
+            CompilerResults results = new CSharpCodeProvider().CompileAssemblyFromSource(parameters, source);
+            if (results.Errors.HasErrors)
+            {
+                throw new InvalidOperationException(string.Join("\n", results.Errors.Cast<CompilerError>().Select(e => e.ToString())));
+            }
+            return outputPath;
+        }
+
+        /// <summary>
+        /// Builds a product assembly whose table InstInterface.Properties.Resources holds the given
+        /// byte arrays, plus any raw manifest resources, and hands it to ResourcesProvider.
+        /// </summary>
+        public static Assembly LoadProductResources(IDictionary<string, byte[]> entries, params string[] manifestFiles)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "inst-test", "resources" + ++counter + "-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string table = Path.Combine(folder, "InstInterface.Properties.Resources.resources");
+            using (var writer = new ResourceWriter(table))
+            {
+                foreach (KeyValuePair<string, byte[]> entry in entries)
+                {
+                    writer.AddResource(entry.Key, entry.Value);
+                }
+            }
+            string dll = Compile("public class ProductResources {}", Path.Combine(folder, "Product" + counter + ".dll"),
+                new[] { table }.Concat(manifestFiles).ToArray());
+            Assembly assembly = Assembly.LoadFrom(dll);
+            ResourcesProvider.Init(assembly);
+            return assembly;
+        }
+
+        public static string Text(string path)
+        {
+            return File.ReadAllText(path, Encoding.UTF8);
+        }
+    }
+}
