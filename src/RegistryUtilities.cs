@@ -49,19 +49,19 @@ namespace InstInterface
         public static RegistryKey RestoreKey(RegKeyDump dump)
         {
             // Picks the hive from the prefix of the stored full name. The prefix is then removed
-            // from the name. For example, "HKEY_CURRENT_USER\Software\X" becomes "\Software\X"
+            // from the name. For example, "HKEY_CURRENT_USER\Software\X" becomes "Software\X"
             // under Registry.CurrentUser.
             RegistryKey regKey = null;
             if (dump.Name.StartsWith(@"HKEY_LOCAL_MACHINE"))
-                regKey = Registry.LocalMachine.CreateSubKey(dump.Name.Replace(@"HKEY_LOCAL_MACHINE", string.Empty));
+                regKey = Registry.LocalMachine.CreateSubKey(dump.Name.Replace(@"HKEY_LOCAL_MACHINE\", string.Empty));
             if (dump.Name.StartsWith(@"HKEY_USERS"))
-                regKey = Registry.Users.CreateSubKey(dump.Name.Replace(@"HKEY_USERS", string.Empty));
+                regKey = Registry.Users.CreateSubKey(dump.Name.Replace(@"HKEY_USERS\", string.Empty));
             if (dump.Name.StartsWith(@"HKEY_CURRENT_USER"))
-                regKey = Registry.CurrentUser.CreateSubKey(dump.Name.Replace(@"HKEY_CURRENT_USER", string.Empty));
+                regKey = Registry.CurrentUser.CreateSubKey(dump.Name.Replace(@"HKEY_CURRENT_USER\", string.Empty));
             if (dump.Name.StartsWith(@"HKEY_CURRENT_CONFIG"))
-                regKey = Registry.CurrentConfig.CreateSubKey(dump.Name.Replace(@"HKEY_CURRENT_CONFIG", string.Empty));
+                regKey = Registry.CurrentConfig.CreateSubKey(dump.Name.Replace(@"HKEY_CURRENT_CONFIG\", string.Empty));
             if (dump.Name.StartsWith(@"HKEY_CLASSES_ROOT"))
-                regKey = Registry.ClassesRoot.CreateSubKey(dump.Name.Replace(@"HKEY_CLASSES_ROOT", string.Empty));
+                regKey = Registry.ClassesRoot.CreateSubKey(dump.Name.Replace(@"HKEY_CLASSES_ROOT\", string.Empty));
 
             // A name with no known hive prefix restores nothing: no values and no subkeys. The
             // caller gets null.

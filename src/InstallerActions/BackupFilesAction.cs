@@ -105,8 +105,8 @@ namespace InstInterface.InstallerActions {
             if (!System.IO.Directory.Exists(sourceFolder)) {
               System.IO.Directory.CreateDirectory(sourceFolder);
             }
-            // File.Move throws if the source path exists again. The catch then stops the loop, so
-            // later entries stay unrestored.
+            // File.Move throws if the source path exists, so the source is removed first.
+            System.IO.File.Delete(history.SourcePath.FullName);
             System.IO.File.Move(history.BackupPath.FullName, history.SourcePath.FullName);
           }
         }

@@ -119,8 +119,7 @@ namespace InstInterface.InstallerActions
                         if (!Directory.Exists(path))
                         {
                             Directory.CreateDirectory(path);
-                            // countCreated is never incremented, so this always works out to
-                            // StartPercent.
+                            countCreated++;
                             _iCurrentPercent = (int) (StartPercent + (double) countCreated/RelativePathList.Count*
                                                       (EndPercent - StartPercent));
                             Processor.ReportProgress(
@@ -143,6 +142,7 @@ namespace InstInterface.InstallerActions
                         if (!File.Exists(srcPath) && RelativeMissList.Find(r => r == elem) != null) continue;
 
                         File.Copy(srcPath, destPath, true);
+                        countCreated++;
                         _iCurrentPercent = (int) (StartPercent + (double) countCreated/RelativePathList.Count*
                                                   (EndPercent - StartPercent));
                         Processor.ReportProgress(
@@ -238,10 +238,8 @@ namespace InstInterface.InstallerActions
             //Удаление директорий
             var dirList =
                 new List<DirectoryInfo>(from info in PathList where info is DirectoryInfo select (DirectoryInfo) info);
-            // This is an ordinal ascending sort, so a parent folder is deleted before its
-            // children. Directory.Delete without recursion then fails on the non-empty parent and
-            // only logs the error.
-            dirList.Sort((d1, d2) => String.Compare(d1.FullName, d2.FullName, StringComparison.Ordinal));
+            // An ordinal descending sort, so children are deleted before their parent folder.
+            dirList.Sort((d1, d2) => String.Compare(d2.FullName, d1.FullName, StringComparison.Ordinal));
             for (var i = 0; i < dirList.Count; i++)
             {
                 try

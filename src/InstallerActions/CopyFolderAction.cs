@@ -140,7 +140,7 @@ namespace InstInterface.InstallerActions
                                 // Strips the source prefix to get the relative path.
                                 // string.Replace removes every occurrence, not just the leading
                                 // one.
-                                string relativeLocation = FolderPath.EndsWith("\\") ? currentDir.Replace(FolderPath, string.Empty) : currentDir.Replace(FolderPath + "\\", string.Empty);
+                                string relativeLocation = FolderPath.EndsWith(Path.DirectorySeparatorChar.ToString()) ? currentDir.Replace(FolderPath, string.Empty) : currentDir.Replace(FolderPath + Path.DirectorySeparatorChar, string.Empty);
                                 string targetDirectory = Path.Combine(CopyFolderPath, relativeLocation);
 
                                 if (!Directory.Exists(targetDirectory))

@@ -110,7 +110,7 @@ namespace InstInterface.InstallerActions
                     {
                         string str2 = this.Processor == null ? this.CustomInstallDir : this.Processor.InstallPath;
                         ProductDescription productDescription = this.Product == null ? this.CustomProduct : this.Product.ProductDescription;
-                        str1 = string.Format("pathLicenses", (object)str2,
+                        str1 = string.Format(Resources.pathLicenses, (object)str2,
                             (object)productDescription.Locale, (object)productDescription.Name,
                             (object)productDescription.Version, this.LocalExtractDirectory);
                     }

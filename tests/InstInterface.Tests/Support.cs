@@ -11,6 +11,7 @@ using InstInterface.InstallerActions;
 using InstInterface.Requirements;
 using Microsoft.CSharp;
 using Microsoft.Win32;
+using Xunit;
 
 namespace InstInterface.Tests
 {
@@ -163,6 +164,14 @@ namespace InstInterface.Tests
                 key.DeleteSubKeyTree(TestProduct.Manufacturer, false);
                 key.DeleteSubKeyTree("Prod ru 2.0", false);
             }
+        }
+
+        /// <summary>Writes the test product's registry entries, as an install's first action does.</summary>
+        public static TestProduct RegisterProduct(RecordingProcessor processor)
+        {
+            var product = new TestProduct(processor);
+            Assert.True(new RegisterProductAction { Product = product, Processor = processor }.Do());
+            return product;
         }
 
         public static string[] FileList()
