@@ -24,7 +24,7 @@ namespace InstInterface.Requirements
             try
             {
                 // The match is exact and case-sensitive against ProcessName.
-                var procc = Process.GetProcesses().ToList().Find(p => p.ProcessName == "eventlog.exe" );
+                var procc = Process.GetProcesses().ToList().Find(p => p.ProcessName == "eventlog" );
                 if (procc != null)
                 {
                     isWarning = true;

@@ -128,22 +128,63 @@ namespace InstInterface.Tests
             return Path.GetFullPath(path);
         }
 
-        public static byte[] Zip(params string[] namesAndTexts)
+        /// <summary>A zip archive of entry names, each followed by its text or bytes.</summary>
+        public static byte[] Zip(params object[] namesAndContents)
         {
             using (var stream = new MemoryStream())
             {
                 using (var archive = new ZipArchive(stream, ZipArchiveMode.Create))
                 {
-                    for (int i = 0; i < namesAndTexts.Length; i += 2)
+                    for (int i = 0; i < namesAndContents.Length; i += 2)
                     {
-                        using (var writer = new StreamWriter(archive.CreateEntry(namesAndTexts[i]).Open()))
+                        byte[] content = namesAndContents[i + 1] as byte[] ?? Encoding.UTF8.GetBytes((string)namesAndContents[i + 1]);
+                        using (Stream entry = archive.CreateEntry((string)namesAndContents[i]).Open())
                         {
-                            writer.Write(namesAndTexts[i + 1]);
+                            entry.Write(content, 0, content.Length);
                         }
                     }
                 }
                 return stream.ToArray();
             }
+        }
+
+        private static byte[] recorder;
+
+        /// <summary>
+        /// A small program that appends its arguments as one line to the file named by INST_TEST_LOG
+        /// and exits with N when its first argument is exit=N (else 0).
+        /// </summary>
+        public static byte[] Recorder()
+        {
+            if (recorder == null)
+            {
+                string path = Path.Combine(Path.GetTempPath(), "inst-test", "Recorder-" + Guid.NewGuid().ToString("N") + ".exe");
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                recorder = File.ReadAllBytes(Compile(@"using System; using System.IO;
+                    class Recorder { static int Main(string[] args) {
+                        File.AppendAllText(Environment.GetEnvironmentVariable(""INST_TEST_LOG""), string.Join("" "", args) + ""\n"");
+                        return args.Length > 0 && args[0].StartsWith(""exit="") ? int.Parse(args[0].Substring(5)) : 0; } }", path));
+            }
+            return recorder;
+        }
+
+        /// <summary>Points INST_TEST_LOG at a new empty file and returns its path.</summary>
+        public static string NewRecorderLog()
+        {
+            string log = Path.GetTempFileName();
+            Environment.SetEnvironmentVariable("INST_TEST_LOG", log);
+            return log;
+        }
+
+        /// <summary>Starts a copy of the native sleep program under the given name.</summary>
+        public static System.Diagnostics.Process StartSleeper(string folder, string name)
+        {
+            Directory.CreateDirectory(folder);
+            string program = Path.Combine(Path.GetFullPath(folder), name);
+            File.Copy("/bin/sleep", program, true);
+            var process = System.Diagnostics.Process.Start(program, "60");
+            System.Threading.Thread.Sleep(300);
+            return process;
         }
 
         public static byte[] UninstallerZip()
