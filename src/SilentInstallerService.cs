@@ -139,9 +139,7 @@ namespace InstInterface
                     goto case SilentInstallationType.UpdateOldest;
                 case SilentInstallationType.UpdateOldest:
                     Logger.Write("UPDATE SILENT MODE: update the oldest version (if possible)");
-                    // Versions are ordered as strings here, so "10.0" sorts before "9.0"; the
-                    // first match in that order wins.
-                    foreach (var p in otherProducts.OrderBy(val => val.Version))
+                    foreach (var p in otherProducts.OrderBy(val => new Version(val.Version)))
                     {
                         if (!CheckSaleID(p))
                         {
