@@ -123,11 +123,6 @@ namespace InstInterface.Tests
             return folder;
         }
 
-        public static string Unix(string path)
-        {
-            return Path.GetFullPath(path);
-        }
-
         /// <summary>A zip archive of entry names, each followed by its text or bytes.</summary>
         public static byte[] Zip(params object[] namesAndContents)
         {
@@ -267,11 +262,6 @@ namespace InstInterface.Tests
             Assembly assembly = Assembly.LoadFrom(dll);
             ResourcesProvider.Init(assembly);
             return assembly;
-        }
-
-        public static string Text(string path)
-        {
-            return File.ReadAllText(path, Encoding.UTF8);
         }
     }
 }
