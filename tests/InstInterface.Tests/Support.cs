@@ -228,7 +228,7 @@ namespace InstInterface.Tests
         {
             var parameters = new CompilerParameters
             {
-                GenerateExecutable = source.Contains("static int Main") || source.Contains("static void Main"),
+                GenerateExecutable = source.Contains("static int Main"),
                 OutputAssembly = outputPath
             };
             parameters.ReferencedAssemblies.Add("System.dll");
