@@ -232,17 +232,17 @@ namespace InstInterface
         if (Status == ProductInstructionStatusEnum.Update)
         {
           if (UpdatedProduct.OldInstallStyle)
-            InstructionProcessor.InstallPath = UpdatedProduct.InstallDir.Replace(string.Format("\\{0}", UpdatedProduct.Name), string.Empty);
+            InstructionProcessor.InstallPath = UpdatedProduct.InstallDir.Replace(string.Format("\\{0}", UpdatedProduct.Name), string.Empty).TrimEnd('\\') + "\\";
           else
           {
             // An install path given to the silent installer takes precedence. Otherwise the root
             // is the old folder without its last three segments (Locale, Name, Version).
             if (string.IsNullOrEmpty(SilentInstallerService.InputInstallPath))
             {
-              var installDir = UpdatedProduct.InstallDir.Split(new[] { "\\" }, StringSplitOptions.RemoveEmptyEntries);
-              // Example: "C:\Program Files\ru\App\1.0" splits into five parts, and keeping the
-              // first two gives "C:\Program Files".
-              InstructionProcessor.InstallPath = string.Join("\\", installDir, 0, installDir.Length - 3);
+              var installDir = UpdatedProduct.InstallDir.TrimEnd('\\').Split('\\');
+              // Example: "C:\Program Files\ru\App\1.0\" splits into five parts, and keeping the
+              // first two gives "C:\Program Files\". Leading separators ("\\srv\share") are kept.
+              InstructionProcessor.InstallPath = string.Join("\\", installDir, 0, installDir.Length - 3) + "\\";
             }
           }
         }

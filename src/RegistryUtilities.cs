@@ -23,7 +23,7 @@ namespace InstInterface
             // same kind. Without it, a DWord could come back as a string.
             foreach (string valueName in sourceKey.GetValueNames())
             {
-                object value = sourceKey.GetValue(valueName);
+                object value = sourceKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                 RegistryValueKind kind = sourceKey.GetValueKind(valueName);
                 regKeyDump.Values.Add(new RegValueDump
                     {

@@ -46,10 +46,10 @@ namespace InstInterface.InstallerActions {
             if (!System.IO.Directory.Exists(SourcePathList[index].FullName)) {
               Logger.WriteW(string.Format(StringDecryptor.Get(413692892), Name, SourcePathList[index].FullName));
             } else {
-              // The first two characters, a drive prefix such as "C:", are dropped so the source
-              // tree is rebuilt under the backup folder. For example "C:\a\b.txt" with backup
+              // The drive prefix, the part of the root before its separator ("C:", nothing for "/"),
+              // is dropped so the source tree is rebuilt under the backup folder. For example "C:\a\b.txt" with backup
               // folder "D:\bk" becomes "D:\bk\a\b.txt".
-              string backupPath = BackupDirectory + SourcePathList[index].FullName.Remove(0, 2);
+              string backupPath = BackupDirectory + SourcePathList[index].FullName.Remove(0, System.IO.Path.GetPathRoot(SourcePathList[index].FullName).TrimEnd(System.IO.Path.DirectorySeparatorChar).Length);
               if (!System.IO.Directory.Exists(backupPath)) {
                 System.IO.Directory.CreateDirectory(backupPath);
               }
@@ -60,7 +60,7 @@ namespace InstInterface.InstallerActions {
             }
           } else {
             string sourcePath = SourcePathList[index].FullName;
-            string backupPath = BackupDirectory + SourcePathList[index].FullName.Remove(0, 2);
+            string backupPath = BackupDirectory + SourcePathList[index].FullName.Remove(0, System.IO.Path.GetPathRoot(SourcePathList[index].FullName).TrimEnd(System.IO.Path.DirectorySeparatorChar).Length);
             string backupFolder = System.IO.Path.GetDirectoryName(backupPath);
             if (!System.IO.Directory.Exists(backupFolder)) {
               System.IO.Directory.CreateDirectory(backupFolder);

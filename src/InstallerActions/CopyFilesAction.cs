@@ -115,7 +115,7 @@ namespace InstInterface.InstallerActions
                     // pass find their parent folders.
                     if (elem is DirectoryInfo)
                     {
-                        var path = TargetDir + "\\" + elem.Name;
+                        var path = TargetDir + "\\" + elem;
                         if (!Directory.Exists(path))
                         {
                             Directory.CreateDirectory(path);

@@ -100,7 +100,7 @@ namespace InstInterface.InstallerActions
                  WindowStyle = ProcessWindowStyle.Hidden,
                  FileName = Resources.RegisterLibProcess,
                  UseShellExecute = false,
-                 Arguments = Resources.RegisterLibProcessArgs + path + libname
+                 Arguments = Resources.RegisterLibProcessArgs + "\"" + path + libname + "\""
              };
             Process process = null;
             try

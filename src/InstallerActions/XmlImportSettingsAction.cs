@@ -61,9 +61,9 @@ namespace InstInterface.InstallerActions
         {
             foreach (XmlImportSettingsAction.XmlImportConf import in this.importList)
             {
-                // Forward slashes become backslashes so the search matches Windows paths. For
-                // example, "conf/app.xml" matches "...\conf\app.xml".
-                string str = import.ConfigSearch.Replace("/", "\\");
+                // Forward slashes become the system's separator so the search matches full paths.
+                // For example, "conf/app.xml" matches "...\conf\app.xml" on Windows.
+                string str = import.ConfigSearch.Replace('/', Path.DirectorySeparatorChar);
                 // Matching is by path suffix, so "app.xml" also matches "myapp.xml". Only FileInfo
                 // entries count.
                 List<FileSystemInfo> list1 = this.SourceFiles.FindAll((Predicate<FileSystemInfo>)

@@ -95,7 +95,7 @@ namespace InstInterface.Requirements
                         verslist.Add(".NETFramework,Version=v2.0");
 
                     netVersion = installedVersions.OpenSubKey("v3.0\\Setup");
-                    if (netVersion != null && (int)netVersion.GetValue("Install") == 1)
+                    if (netVersion != null && (int)netVersion.GetValue("InstallSuccess") == 1)
                         verslist.Add("v3.0\\Setup");
 
                     netVersion = installedVersions.OpenSubKey("v3.5");

@@ -204,9 +204,8 @@ namespace InstInterface.Requirements
                                     break;
                                 }
 	                        }
-                            // The file is written to the temp folder under the entry's full name
-                            // inside the archive. Any subfolders in that name must already exist.
-                            tempFilePath = string.Format(@"{0}\{1}", tempDir, entry.FullName);
+                            // The file is written to the temp folder under the name it was matched by.
+                            tempFilePath = string.Format(@"{0}\{1}", tempDir, entry.Name);
                             using (var output = File.Create(tempFilePath))
                             {
                                 entry.Open().CopyTo(output);

@@ -52,13 +52,15 @@ namespace InstInterface.Tests
         {
             TestProduct product = TestData.RegisterProduct(processor);
             var missing = new FileInfo("missing.txt");
+            Directory.CreateDirectory(folder + @"src\sub\deep");
+            File.WriteAllText(folder + @"src\sub\deep\d.txt", "d");
             var action = new CopyFilesAction
             {
                 Processor = processor,
                 Product = product,
                 SourceDir = folder + "src",
                 TargetDir = folder + "dst",
-                RelativePathList = new List<FileSystemInfo> { new DirectoryInfo("sub"), new FileInfo("a.txt"), new FileInfo(@"sub\b.txt"), missing },
+                RelativePathList = new List<FileSystemInfo> { new DirectoryInfo("sub"), new DirectoryInfo(@"sub\deep"), new FileInfo("a.txt"), new FileInfo(@"sub\b.txt"), new FileInfo(@"sub\deep\d.txt"), missing },
                 RelativeMissList = new List<FileSystemInfo> { missing },
                 WithRenameList = new List<CopyFilesAction.FileWithRename> { new CopyFilesAction.FileWithRename { FileInfo = new FileInfo("skip.txt"), NewName = "renamed.txt" } },
                 NeedRegister = true,
@@ -67,6 +69,7 @@ namespace InstInterface.Tests
 
             Assert.True(action.Do());
             Assert.Equal("b", File.ReadAllText(folder + @"dst\sub\b.txt"));
+            Assert.Equal("d", File.ReadAllText(folder + @"dst\sub\deep\d.txt"));
             Assert.Equal("skip", File.ReadAllText(folder + @"dst\renamed.txt"));
             Assert.Contains(50, processor.Progress);
             Assert.Contains(Path.GetFullPath(folder + @"dst\a.txt"), TestData.FileList());
@@ -122,8 +125,8 @@ namespace InstInterface.Tests
             };
 
             Assert.True(action.Do());
-            Assert.Equal("a", File.ReadAllText(folder + "bk" + file.FullName.Remove(0, 2)));
-            Assert.True(Directory.Exists(folder + "bk" + dir.FullName.Remove(0, 2)));
+            Assert.Equal("a", File.ReadAllText(Path.GetFullPath(folder + "bk") + file.FullName));
+            Assert.True(Directory.Exists(Path.GetFullPath(folder + "bk") + dir.FullName));
 
             File.WriteAllText(file.FullName, "changed");
             Directory.Delete(dir.FullName, true);

@@ -124,12 +124,15 @@ namespace InstInterface.Tests
             var updated = new ProductDescription { Name = "Prod", InstallDir = @"D:\Games\Prod", OldInstallStyle = true };
             var product = new TestProduct(processor) { Status = ProductInstructionStatusEnum.Update, UpdatedProduct = updated };
             product.DoActions();
-            Assert.Equal(@"D:\Games", processor.InstallPath);
+            Assert.Equal(@"D:\Games\", processor.InstallPath);
 
             updated.OldInstallStyle = false;
             updated.InstallDir = @"D:\Programs\ru\Prod\1.0\";
             product.DoActions();
-            Assert.Equal(@"D:\Programs", processor.InstallPath);
+            Assert.Equal(@"D:\Programs\", processor.InstallPath);
+            updated.InstallDir = @"\tmp\u\progs\en\Prod\1.0\";
+            product.DoActions();
+            Assert.Equal(@"\tmp\u\progs\", processor.InstallPath);
 
             SilentInstallerService.InputInstallPath = @"E:\Chosen";
             processor.InstallPath = @"E:\Chosen";

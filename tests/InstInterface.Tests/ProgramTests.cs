@@ -73,23 +73,21 @@ namespace InstInterface.Tests
                 stubs = Path.GetDirectoryName(stubs.TrimEnd('/'));
             }
             string path = Environment.GetEnvironmentVariable("PATH");
-            Directory.CreateDirectory(folder + @"game\EntryManager");
-            Directory.CreateDirectory(folder + @"game\AssemblyPatch");
+            Directory.CreateDirectory(folder + @"Game Folder\EntryManager");
+            Directory.CreateDirectory(folder + @"Game Folder\AssemblyPatch");
             Directory.CreateDirectory(folder + "libs");
-            File.WriteAllText(folder + @"game\EntryManager\lib.dll", "old");
+            File.WriteAllText(folder + @"Game Folder\EntryManager\lib.dll", "old");
             File.WriteAllText(folder + @"libs\lib.dll", "new");
             Directory.CreateDirectory(folder + "failing");
             File.WriteAllText(folder + @"failing\regsvr32", "#!/bin/sh\nexit 5\n");
             var action = new RegisterDllAction { Processor = processor, LibDirectory = folder + @"libs\", LibName = "lib.dll" };
             try
             {
-                // A process's arguments keep no backslash of their own under Mono: the game folder is
-                // given as the full path this system uses.
-                Environment.SetEnvironmentVariable("KSPDIR", Path.GetFullPath(folder + "game"));
+                Environment.SetEnvironmentVariable("KSPDIR", folder + "Game Folder");
                 Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs", "bin") + ":" + path);
                 Assert.True(action.Do());
-                Assert.Equal("new", File.ReadAllText(folder + @"game\EntryManager\lib.dll"));
-                Assert.Equal("new", File.ReadAllText(folder + @"game\AssemblyPatch\lib.dll"));
+                Assert.Equal("new", File.ReadAllText(folder + @"Game Folder\EntryManager\lib.dll"));
+                Assert.Equal("new", File.ReadAllText(folder + @"Game Folder\AssemblyPatch\lib.dll"));
                 Assert.Empty(processor.Errors);
 
                 System.Diagnostics.Process.Start("chmod", "+x " + Path.GetFullPath(folder + @"failing\regsvr32")).WaitForExit();

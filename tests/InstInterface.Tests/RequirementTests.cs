@@ -60,6 +60,10 @@ namespace InstInterface.Tests
                 full.SetValue("Install", 1);
                 full.SetValue("Release", 461808);
             }
+            using (RegistryKey setup = Registry.LocalMachine.CreateSubKey(ndp + @"\v3.0\Setup"))
+            {
+                setup.SetValue("InstallSuccess", 1);
+            }
             TestData.LoadProductResources(new Dictionary<string, byte[]> { { "netfx.exe", TestData.Recorder() } });
             // Exit codes here stop at 255, so 101 stands for a reboot code such as 3010.
             Func<string, string, DotNetFrameworkRequirement> check = (version, parameters) =>
@@ -106,7 +110,7 @@ namespace InstInterface.Tests
             TestData.LoadProductResources(new Dictionary<string, byte[]>
             {
                 { "vc.exe", TestData.Recorder() },
-                { "pack", TestData.Zip("vc2.exe", TestData.Recorder()) }
+                { "pack", TestData.Zip("x64/vc2.exe", TestData.Recorder()) }
             });
             var plain = new RedistributableRequirement { ResourceName = "vc.exe", Parameters = "exit=0 plain", OnlyForx64 = true, SuccessCodes = new List<int> { 0 } };
             plain.Define();
@@ -116,7 +120,7 @@ namespace InstInterface.Tests
             RedistributableRequirement.ResourcesFromArchive = true;
             try
             {
-                var archived = new RedistributableRequirement { ResourceName = @"pack\vc2.exe", Parameters = "exit=2 archived", SuccessCodes = new List<int> { 0 }, Link = "link" };
+                var archived = new RedistributableRequirement { ResourceName = @"pack\x64\vc2.exe", Parameters = "exit=2 archived", SuccessCodes = new List<int> { 0 }, Link = "link" };
                 archived.Define();
                 Assert.False(archived.IsAvailable);
                 Assert.True(archived.BreakProccess);

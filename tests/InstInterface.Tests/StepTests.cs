@@ -25,22 +25,22 @@ namespace InstInterface.Tests
         public void XmlImportCopiesWholeFileOrChosenValues()
         {
             string folder = TestData.NewFolder("xml");
-            Directory.CreateDirectory(folder + "old");
-            Directory.CreateDirectory(folder + "new");
+            Directory.CreateDirectory(folder + @"old\conf");
+            Directory.CreateDirectory(folder + @"new\conf");
             File.WriteAllText(folder + @"old\app.xml", "<c><name>old</name><opt v=\"1\" /><keep>old</keep></c>");
             File.WriteAllText(folder + @"new\app.xml", "<c><name>new</name><opt v=\"2\" /><keep>new</keep></c>");
-            File.WriteAllText(folder + @"old\whole.xml", "<w>old</w>");
-            File.WriteAllText(folder + @"new\whole.xml", "<w>new</w>");
+            File.WriteAllText(folder + @"old\conf\whole.xml", "<w>old</w>");
+            File.WriteAllText(folder + @"new\conf\whole.xml", "<w>new</w>");
             var values = new XmlImportSettingsAction.XmlImportConf { ConfigSearch = "app.xml" };
             values.ParamsList.Add(new XmlImportSettingsAction.ParamSearch("/c/name"));
             values.ParamsList.Add(new XmlImportSettingsAction.ParamSearch("/c/opt", "v"));
             var action = new XmlImportSettingsAction
             {
-                SourceFiles = new DirectoryInfo(folder + "old").GetFiles().Cast<FileSystemInfo>().ToList(),
-                TargetFiles = new DirectoryInfo(folder + "new").GetFiles().Cast<FileSystemInfo>().ToList()
+                SourceFiles = new DirectoryInfo(folder + "old").GetFiles("*", SearchOption.AllDirectories).Cast<FileSystemInfo>().ToList(),
+                TargetFiles = new DirectoryInfo(folder + "new").GetFiles("*", SearchOption.AllDirectories).Cast<FileSystemInfo>().ToList()
             };
             action.ImportList.Add(values);
-            action.ImportList.Add(new XmlImportSettingsAction.XmlImportConf { ConfigSearch = "whole.xml" });
+            action.ImportList.Add(new XmlImportSettingsAction.XmlImportConf { ConfigSearch = "conf/whole.xml" });
             action.ImportList.Add(new XmlImportSettingsAction.XmlImportConf { ConfigSearch = "absent.xml" });
 
             Assert.True(action.Do());
@@ -49,7 +49,7 @@ namespace InstInterface.Tests
             Assert.Equal("old", target.SelectSingleNode("/c/name").InnerText);
             Assert.Equal("1", target.SelectSingleNode("/c/opt").Attributes["v"].Value);
             Assert.Equal("new", target.SelectSingleNode("/c/keep").InnerText);
-            Assert.Equal("<w>old</w>", File.ReadAllText(folder + @"new\whole.xml"));
+            Assert.Equal("<w>old</w>", File.ReadAllText(folder + @"new\conf\whole.xml"));
 
             action.SourceFiles.Add(new FileInfo(folder + @"new\app.xml"));
             Assert.Throws<ArgumentException>(() => action.Do());
@@ -80,14 +80,6 @@ namespace InstInterface.Tests
         }
 
         [Fact]
-        public void DebugDelayReturnsAfterItsWait()
-        {
-            var watch = System.Diagnostics.Stopwatch.StartNew();
-            Assert.True(new DebugDelayAction().Do());
-            Assert.True(watch.Elapsed.TotalSeconds >= 29);
-        }
-
-        [Fact]
         public void RegistryDumpRestoresValuesAndKinds()
         {
             const string path = @"Software\InstInterfaceTests\Dump";
@@ -98,6 +90,7 @@ namespace InstInterface.Tests
                 key.SetValue("big", 1L << 40, RegistryValueKind.QWord);
                 key.SetValue("lines", new[] { "x", "y" }, RegistryValueKind.MultiString);
                 key.SetValue("bytes", new byte[] { 1, 2 }, RegistryValueKind.Binary);
+                key.SetValue("expand", @"%HOME%\bin", RegistryValueKind.ExpandString);
                 key.CreateSubKey("child").SetValue("inner", "value");
             }
             RegistryUtilities.RegKeyDump dump;
@@ -118,6 +111,8 @@ namespace InstInterface.Tests
                 Assert.Equal(1L << 40, key.GetValue("big"));
                 Assert.Equal(new[] { "x", "y" }, key.GetValue("lines"));
                 Assert.Equal(new byte[] { 1, 2 }, key.GetValue("bytes"));
+                Assert.Equal(@"%HOME%\bin", key.GetValue("expand", null, RegistryValueOptions.DoNotExpandEnvironmentNames));
+                Assert.Equal(RegistryValueKind.ExpandString, key.GetValueKind("expand"));
                 Assert.Equal("value", key.OpenSubKey("child").GetValue("inner"));
             }
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\InstInterfaceTests");

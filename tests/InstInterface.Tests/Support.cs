@@ -16,12 +16,11 @@ using Xunit;
 namespace InstInterface.Tests
 {
     /// <summary>
-    /// The host's side in tests: records every progress line, error and the final result.
+    /// The host's side in tests: records every progress value, error and the final result.
     /// </summary>
     public class RecordingProcessor : IProductInstallInstructionProcessor
     {
         public readonly List<int> Progress = new List<int>();
-        public readonly List<string> Messages = new List<string>();
         public readonly List<string> Errors = new List<string>();
         public bool? Done;
 
@@ -31,7 +30,6 @@ namespace InstInterface.Tests
 
         public void ReportProgress(string operationName, int progressState, bool writeToLog = true)
         {
-            Messages.Add(operationName);
             Progress.Add(progressState);
         }
 
