@@ -47,8 +47,8 @@ namespace InstInterface.InstallerActions {
               Logger.WriteW(string.Format(StringDecryptor.Get(413692892), Name, SourcePathList[index].FullName));
             } else {
               // The drive prefix, the part of the root before its separator ("C:", nothing for "/"),
-              // is dropped so the source tree is rebuilt under the backup folder. For example "C:\a\b.txt" with backup
-              // folder "D:\bk" becomes "D:\bk\a\b.txt".
+              // is dropped so the source tree is rebuilt under the backup folder. For example
+              // "C:\a\b.txt" with backup folder "D:\bk" becomes "D:\bk\a\b.txt".
               string backupPath = BackupDirectory + SourcePathList[index].FullName.Remove(0, System.IO.Path.GetPathRoot(SourcePathList[index].FullName).TrimEnd(System.IO.Path.DirectorySeparatorChar).Length);
               if (!System.IO.Directory.Exists(backupPath)) {
                 System.IO.Directory.CreateDirectory(backupPath);
