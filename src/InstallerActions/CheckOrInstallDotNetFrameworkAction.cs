@@ -47,25 +47,25 @@ namespace InstInterface.InstallerActions {
         Microsoft.Win32.RegistryKey setupKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(StringDecryptor.Get(413692246));
         if (setupKey != null) {
           Microsoft.Win32.RegistryKey versionKey = setupKey.OpenSubKey(StringDecryptor.Get(413692289));
-          // The (int) cast throws when the value is absent or not a DWORD. The catch then returns
-          // only the versions found so far, so the order of these checks matters.
-          if (versionKey != null && (int)versionKey.GetValue(StringDecryptor.Get(413692304)) == 1) {
+          // An absent install flag reads as 0. The (int) cast throws when the value is not a
+          // DWORD, and the catch then returns only the versions found so far.
+          if (versionKey != null && (int)versionKey.GetValue(StringDecryptor.Get(413692304), 0) == 1) {
             versions.Add(StringDecryptor.Get(413692390));
           }
           versionKey = setupKey.OpenSubKey(StringDecryptor.Get(413692411));
-          if (versionKey != null && (int)versionKey.GetValue(StringDecryptor.Get(413692304)) == 1) {
+          if (versionKey != null && (int)versionKey.GetValue(StringDecryptor.Get(413692304), 0) == 1) {
             versions.Add(StringDecryptor.Get(413692411));
           }
           versionKey = setupKey.OpenSubKey(StringDecryptor.Get(413692364));
-          if (versionKey != null && (int)versionKey.GetValue(StringDecryptor.Get(413692304)) == 1) {
+          if (versionKey != null && (int)versionKey.GetValue(StringDecryptor.Get(413692304), 0) == 1) {
             versions.Add(StringDecryptor.Get(413692364));
           }
           versionKey = setupKey.OpenSubKey(StringDecryptor.Get(413692353));
-          if (versionKey != null && (int)versionKey.GetValue(StringDecryptor.Get(413692304)) == 1) {
+          if (versionKey != null && (int)versionKey.GetValue(StringDecryptor.Get(413692304), 0) == 1) {
             versions.Add(StringDecryptor.Get(413692369));
           }
           versionKey = setupKey.OpenSubKey(StringDecryptor.Get(413691939));
-          if (versionKey != null && (int)versionKey.GetValue(StringDecryptor.Get(413692304)) == 1) {
+          if (versionKey != null && (int)versionKey.GetValue(StringDecryptor.Get(413692304), 0) == 1) {
             versions.Add(StringDecryptor.Get(413691953));
           }
           // The same subkey is opened again to read its version string. A missing string value
@@ -73,7 +73,7 @@ namespace InstInterface.InstallerActions {
           versionKey = setupKey.OpenSubKey(StringDecryptor.Get(413691939));
           if (versionKey != null) {
             string version = (string)versionKey.GetValue(StringDecryptor.Get(413691905));
-            int installed = (int)versionKey.GetValue(StringDecryptor.Get(413692304));
+            int installed = (int)versionKey.GetValue(StringDecryptor.Get(413692304), 0);
             if (version.StartsWith(StringDecryptor.Get(413691927)) && installed == 1) {
               versions.Add(StringDecryptor.Get(413692009));
             }
@@ -101,11 +101,13 @@ namespace InstInterface.InstallerActions {
           string setupPath = string.Format(StringDecryptor.Get(413692093), tempDirectory, ResourceName);
           System.IO.File.WriteAllBytes(setupPath, setupData);
           System.Diagnostics.ProcessStartInfo startInfo = new System.Diagnostics.ProcessStartInfo { FileName = setupPath, Arguments = Parameters };
-          System.Diagnostics.Process process = new System.Diagnostics.Process { StartInfo = startInfo };
-          process.Start();
-          // This waits without a timeout. The action blocks until the setup process ends.
-          process.WaitForExit();
-          int exitCode = process.ExitCode;
+          int exitCode;
+          using (System.Diagnostics.Process process = new System.Diagnostics.Process { StartInfo = startInfo }) {
+            process.Start();
+            // This waits without a timeout. The action blocks until the setup process ends.
+            process.WaitForExit();
+            exitCode = process.ExitCode;
+          }
           // A null or empty SuccessCodes list accepts any exit code.
           if (SuccessCodes != null && SuccessCodes.Count > 0 && !SuccessCodes.Contains(exitCode)) {
             throw new System.Exception(StringDecryptor.Get(413692047));

@@ -94,9 +94,10 @@ namespace InstInterface.InstallerActions
 
         public override void Undo()
         {
-            // Walks back from the child that stopped the run, so that child is undone too. Undoing
-            // one child never stops the others, because each exception is only logged.
-            for (int i = actionNumber; i >= 0; i--)
+            // Walks back from the child that stopped the run, so that child is undone too, or from
+            // the last child after a full run. Undoing one child never stops the others, because
+            // each exception is only logged.
+            for (int i = Math.Min(actionNumber, actions.Count - 1); i >= 0; i--)
             {
                 try
                 {

@@ -126,12 +126,12 @@ namespace InstInterface.InstallerActions
             string path;
 
             //Open resource
-            using (Stream reader = GetArchiveStream())
-            using (ZipArchive archive = new ZipArchive(reader, ZipArchiveMode.Read))
+            try
             {
-                int i = 0;
-                try
+                using (Stream reader = GetArchiveStream())
+                using (ZipArchive archive = new ZipArchive(reader, ZipArchiveMode.Read))
                 {
+                    int i = 0;
                     // Entries with an empty Name are folder entries; only real files count toward
                     // progress, so total matches the number of times i is incremented.
                     int total = archive.Entries.Count(a => !string.IsNullOrEmpty(a.Name));
@@ -177,8 +177,8 @@ namespace InstInterface.InstallerActions
                         {
                             // The path is rewritten after the first check, so it is checked again
                             // against the folder rewritten the same way.
-                            path = path.Replace("/", @"\").Replace(@"Windows\Temp", @"\");
-                            if (!IsInsideFolder(path, TargetDir.Replace("/", @"\").Replace(@"Windows\Temp", @"\")))
+                            path = path.Replace("/", @"\");
+                            if (!IsInsideFolder(path, TargetDir.Replace("/", @"\")))
                             {
                                 throw new IOException("Archive entry is outside the target folder: " + entry.FullName);
                             }
@@ -198,8 +198,8 @@ namespace InstInterface.InstallerActions
                                 PathList.Add(new DirectoryInfo(folder));
                             }
 
-                            // With Overwrite off an existing file is kept, yet it is still added
-                            // to PathList, so Undo deletes it as well.
+                            // With Overwrite off an existing file is kept and not added to
+                            // PathList, so Undo leaves it alone.
                             if (Overwrite || !file.Exists)
                             {
                                 using (FileStream writer = file.Create())
@@ -209,8 +209,8 @@ namespace InstInterface.InstallerActions
                                         entryStream.CopyTo(writer);
                                     }
                                 }
+                                PathList.Add(file);
                             }
-                            PathList.Add(file);
                             i++;
 
                             // Abort is checked after each file, so the file just written is
@@ -221,20 +221,20 @@ namespace InstInterface.InstallerActions
                             }
                         }
                     }
-                }
-                catch (Exception exc)
-                {
-                    Logger.Write("Failed on " + Name + ": " + exc, exc);
-                    if (Processor != null)
+                    if (IsAborted())
                     {
-                        Processor.InstallProcessError(Resources.ExtractFilesError, exc.Message);
+                        return false;
                     }
-                    return false;
                 }
-                if (IsAborted())
+            }
+            catch (Exception exc)
+            {
+                Logger.Write("Failed on " + Name + ": " + exc, exc);
+                if (Processor != null)
                 {
-                    return false;
+                    Processor.InstallProcessError(Resources.ExtractFilesError, exc.Message);
                 }
+                return false;
             }
 
             // Set only after the whole archive is unpacked; Undo uses it to decide whether the
@@ -273,7 +273,7 @@ namespace InstInterface.InstallerActions
             //Try as file
             if (!string.IsNullOrEmpty(ArchivePath))
             {
-                return File.Open(ArchivePath, FileMode.Open);
+                return File.OpenRead(ArchivePath);
             }
             //Try as resource
             try
@@ -329,7 +329,10 @@ namespace InstInterface.InstallerActions
                 beforePercent = fileList.Count > 1
                     ? (int)(StartPercent + (double)((EndPercent - StartPercent) * (fileList.Count - 1 - i)) / (fileList.Count - 1))
                     : StartPercent;
-                Processor.ReportProgress(Resources.DeletingFile + Path.GetFileName(fileList[i].Name) + "...", beforePercent, false);
+                if (Processor != null)
+                {
+                    Processor.ReportProgress(Resources.DeletingFile + Path.GetFileName(fileList[i].Name) + "...", beforePercent, false);
+                }
             }
             // Longest paths first, so deeper folders are deleted before their parents.
             dirList.Sort(delegate(DirectoryInfo info1, DirectoryInfo info2)

@@ -124,23 +124,23 @@ namespace InstInterface.InstallerActions
                     }
 
                     ngec.Start();
-                    // Standard output is read only after exit, so a child filling the redirected
-                    // output pipe could block before exiting.
+                    // Standard output is read to its end before waiting, so a child filling the
+                    // redirected output pipe is never left blocked.
+                    string output = string.Empty;
+                    try
+                    {
+                        output = new StreamReader(ngec.StandardOutput.BaseStream).ReadToEnd();
+                    }
+                    catch (Exception exc)
+                    {
+                        Logger.Write(string.Empty, exc);
+                    }
                     ngec.WaitForExit();
 
                     // A non-zero exit code on one library is logged and the loop goes on; this
                     // step only fails when the folder or ngen is missing.
                     if (ngec.ExitCode != 0)
                     {
-                        string output = string.Empty;
-                        try
-                        {
-                            output = new StreamReader(ngec.StandardOutput.BaseStream).ReadToEnd();
-                        }
-                        catch (Exception exc)
-                        {
-                            Logger.Write(string.Empty, exc);
-                        }
                         Logger.WriteE(string.Format(Resources.NgenExitCodeErrorFormat, fileName, output));
                     }
                 }

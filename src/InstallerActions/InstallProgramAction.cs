@@ -60,10 +60,13 @@ namespace InstInterface.InstallerActions
                 File.WriteAllBytes(fileName, buffer);
                 //Create and run process
                 var psi = new ProcessStartInfo {FileName = fileName, Arguments = Parameters};
-                var p = new Process {StartInfo = psi};
-                p.Start();
-                p.WaitForExit();
-                int exitCode = p.ExitCode;
+                int exitCode;
+                using (var p = new Process {StartInfo = psi})
+                {
+                    p.Start();
+                    p.WaitForExit();
+                    exitCode = p.ExitCode;
+                }
                 // With SuccessCodes null or empty any exit code counts as success.
                 if (SuccessCodes != null && SuccessCodes.Count > 0)
                 {

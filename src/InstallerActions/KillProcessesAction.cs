@@ -44,7 +44,7 @@ namespace InstInterface.InstallerActions
                     {
                         // Reading MainModule throws for processes of other bitness or those with
                         // no access; each such failure is logged and skipped.
-                        if (process.MainModule.FileName.Contains(Path.GetFullPath(WorkingDirectory)))
+                        if (process.MainModule.FileName.StartsWith(Path.GetFullPath(WorkingDirectory).TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.Ordinal))
                         {
                             Logger.Write(Resources.KillProc + process.ProcessName);
                             process.Kill();

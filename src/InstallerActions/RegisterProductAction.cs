@@ -37,9 +37,9 @@ namespace InstInterface.InstallerActions
                 string name = string.Format(Resources.keyCatalogRegister_template, (object)Product.ProductDescription.Locale, (object)Product.ProductDescription.Name, (object)Product.ProductDescription.Version);
                 this.Processor.ReportProgress("descWriteUninstall", this.StartPercent, true);
                 string[] subKeyNames;
-                // This key is only read for its subkey names and is closed before the writable
-                // handles below are opened.
-                using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(Resources.keySoftwareMicrosoftWindowsCurrentVersionUninstall))
+                // This key is created when missing and only read for its subkey names, and it is
+                // closed before the writable handles below are opened.
+                using (RegistryKey registryKey = Registry.CurrentUser.CreateSubKey(Resources.keySoftwareMicrosoftWindowsCurrentVersionUninstall))
                 {
                     subKeyNames = registryKey.GetSubKeyNames();
                 }
@@ -53,7 +53,7 @@ namespace InstInterface.InstallerActions
                     // install still proceeds.
                     try
                     {
-                        registryKey.DeleteSubKeyTree(subkey);
+                        registryKey.DeleteSubKeyTree(name);
                     }
                     catch (Exception ex)
                     {

@@ -67,9 +67,10 @@ namespace InstInterface.InstallerActions
                         if (registryKey2 != null)
                             this.keyDumps.Add(RegistryUtilities.DumpKey(registryKey2));
                     }
-                    // The first failure stops the remaining deletions and is logged, and Do still
-                    // returns true. Processor must be set before Do.
-                    registryKey1.DeleteSubKeyTree(subkey2);
+                    // An absent catalog key is no failure, so the uninstall entry below is still
+                    // removed. Other failures stop the remaining deletions and are logged, and Do
+                    // still returns true. Processor must be set before Do.
+                    registryKey1.DeleteSubKeyTree(subkey2, false);
                 }
                 using (RegistryKey registryKey1 =
                     Registry.CurrentUser.OpenSubKey(Resources.keySoftwareMicrosoftWindowsCurrentVersionUninstall,

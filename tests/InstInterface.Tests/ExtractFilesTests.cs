@@ -33,6 +33,46 @@ namespace InstInterface.Tests
         }
 
         [Fact]
+        public void UndoWithoutProcessorLeavesFilesItDidNotWrite()
+        {
+            Directory.CreateDirectory(folder + "target");
+            File.WriteAllText(folder + @"target\mine.txt", "mine");
+            var action = Extract("mine.txt", "new", "a.txt", "a", "b.txt", "b");
+            action.Overwrite = false;
+            action.Processor = null;
+
+            Assert.True(action.Do());
+            action.Undo();
+
+            Assert.Equal("mine", File.ReadAllText(folder + @"target\mine.txt"));
+            Assert.False(File.Exists(folder + @"target\b.txt"));
+        }
+
+        [Fact]
+        public void TargetUnderWindowsTempIsKept()
+        {
+            var action = Extract("a.txt", "a");
+            action.TargetDir = folder + @"Windows\Temp\target\";
+
+            Assert.True(action.Do());
+            Assert.Equal("a", File.ReadAllText(folder + @"Windows\Temp\target\a.txt"));
+        }
+
+        [Fact]
+        public void ArchiveIsOpenedForReadingAndDamagedOneFails()
+        {
+            var action = Extract("a.txt", "a");
+            using (File.OpenRead(folder + "data.zip"))
+            {
+                Assert.True(action.Do());
+            }
+
+            File.WriteAllText(folder + "data.zip", "not a zip");
+            Assert.False(action.Do());
+            Assert.NotEmpty(processor.Errors);
+        }
+
+        [Fact]
         public void EntryOutsideTargetFolderIsRefused()
         {
             var action = Extract("../evil.txt", "x");

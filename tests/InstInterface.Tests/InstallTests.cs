@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using InstInterface.InstallerActions;
 using Microsoft.Win32;
 using Xunit;
 
@@ -45,7 +46,21 @@ namespace InstInterface.Tests
         [Fact]
         public void InstallRegistersExtractsAndCreatesUninstaller()
         {
-            Install();
+            // The first install on a profile that has no per-user Uninstall key yet.
+            RegistryUtilities.RegKeyDump saved;
+            using (RegistryKey uninstall = Registry.CurrentUser.OpenSubKey(TestData.UninstallKey))
+            {
+                saved = RegistryUtilities.DumpKey(uninstall);
+            }
+            Registry.CurrentUser.DeleteSubKeyTree(TestData.UninstallKey);
+            try
+            {
+                Install();
+            }
+            finally
+            {
+                RegistryUtilities.RestoreKey(saved).Close();
+            }
 
             Assert.Empty(processor.Errors);
             Assert.True(processor.Done);
@@ -100,6 +115,12 @@ namespace InstInterface.Tests
             Assert.False(Directory.Exists(root + "Prod"));
             Assert.False(Directory.Exists(root + @"ru\Prod\2.0"));
             Assert.Null(Registry.CurrentUser.OpenSubKey(TestProduct.CatalogKey));
+            Assert.Null(Registry.CurrentUser.OpenSubKey(TestProduct.UninstallEntry));
+
+            // An uninstall entry whose catalog key is already gone is still removed.
+            TestProduct registered = TestData.RegisterProduct(uninstaller);
+            Registry.CurrentUser.DeleteSubKeyTree(TestProduct.CatalogKey);
+            Assert.True(new UnregisterProductAction { Product = registered, Processor = uninstaller }.Do());
             Assert.Null(Registry.CurrentUser.OpenSubKey(TestProduct.UninstallEntry));
         }
 

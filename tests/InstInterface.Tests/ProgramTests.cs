@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using InstInterface.InstallerActions;
 using Xunit;
 
@@ -51,7 +52,17 @@ namespace InstInterface.Tests
             });
             var action = new InstallDllAction { Processor = processor, EndPercent = 100 };
 
-            Assert.True(action.Do());
+            // Each run writes more than a pipe holds to its redirected output.
+            Environment.SetEnvironmentVariable("INST_TEST_OUT", "200000");
+            try
+            {
+                Task<bool> run = Task.Run(() => action.Do());
+                Assert.True(run.Wait(20000) && run.Result);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("INST_TEST_OUT", null);
+            }
 
             string[] lines = File.ReadAllLines(log).OrderBy(line => line).ToArray();
             Assert.Equal(2, lines.Length);
@@ -106,12 +117,12 @@ namespace InstInterface.Tests
         public void KillProcessesStopsOnlyProgramsUnderWorkingDirectory()
         {
             var inside = TestData.StartSleeper(folder + @"app\bin", "worker");
-            var outside = TestData.StartSleeper(folder + "elsewhere", "worker");
+            var outside = TestData.StartSleeper(folder + "appOther", "worker");
             try
             {
-                Assert.True(new KillProcessesAction { Processor = processor, WorkingDirectory = folder + @"app\" }.Do());
+                Assert.True(new KillProcessesAction { Processor = processor, WorkingDirectory = folder + "app" }.Do());
                 Assert.True(inside.WaitForExit(5000));
-                Assert.False(outside.HasExited);
+                Assert.False(outside.WaitForExit(1000));
             }
             finally
             {

@@ -144,8 +144,9 @@ namespace InstInterface.Tests
         private static byte[] recorder;
 
         /// <summary>
-        /// A small program that appends its arguments as one line to the file named by INST_TEST_LOG
-        /// and exits with N when its first argument is exit=N (else 0).
+        /// A small program that appends its arguments as one line to the file named by INST_TEST_LOG,
+        /// writes as many characters to standard output as INST_TEST_OUT says, and exits with N
+        /// when its first argument is exit=N (else 0).
         /// </summary>
         public static byte[] Recorder()
         {
@@ -156,6 +157,7 @@ namespace InstInterface.Tests
                 recorder = File.ReadAllBytes(Compile(@"using System; using System.IO;
                     class Recorder { static int Main(string[] args) {
                         File.AppendAllText(Environment.GetEnvironmentVariable(""INST_TEST_LOG""), string.Join("" "", args) + ""\n"");
+                        Console.Write(new string('x', int.Parse(Environment.GetEnvironmentVariable(""INST_TEST_OUT"") ?? ""0"")));
                         return args.Length > 0 && args[0].StartsWith(""exit="") ? int.Parse(args[0].Substring(5)) : 0; } }", path));
             }
             return recorder;
