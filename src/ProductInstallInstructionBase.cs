@@ -180,16 +180,10 @@ namespace InstInterface
     public Image Base64ToImage(string base64String)
     {
       var imageBytes = Convert.FromBase64String(base64String);
+      // The stream is left open, since the image reads from it for as long as it is used.
       var ms = new MemoryStream(imageBytes, 0, imageBytes.Length);
-      try
-      {
-        ms.Write(imageBytes, 0, imageBytes.Length);
-        return Image.FromStream(ms, true);
-      }
-      finally
-      {
-        ms.Dispose();
-      }
+      ms.Write(imageBytes, 0, imageBytes.Length);
+      return Image.FromStream(ms, true);
     }
 
     public abstract ProductDescription ProductDescription { get; }

@@ -33,11 +33,13 @@ namespace InstInterface
                     });
             }
 
-            // Subkeys are opened read-only and never closed here.
+            // Subkeys are opened read-only and closed once dumped.
             foreach (string subKeyName in sourceKey.GetSubKeyNames())
             {
-                RegistryKey subkey = sourceKey.OpenSubKey(subKeyName);
-                regKeyDump.SubKeys.Add(DumpKey(subkey));
+                using (RegistryKey subkey = sourceKey.OpenSubKey(subKeyName))
+                {
+                    regKeyDump.SubKeys.Add(DumpKey(subkey));
+                }
             }
 
             return regKeyDump;
@@ -75,11 +77,13 @@ namespace InstInterface
                 regKey.SetValue(regValueDump.Name, regValueDump.Value, regValueDump.Kind);
             }
 
-            // The keys returned for subkeys are not kept or closed here. Only the top key goes
-            // back to the caller.
+            // The keys returned for subkeys are closed here. Only the top key goes back to the
+            // caller.
             foreach (RegKeyDump subkey in dump.SubKeys)
             {
-                RestoreKey(subkey);
+                RegistryKey restored = RestoreKey(subkey);
+                if (restored != null)
+                    restored.Close();
             }
 
             return regKey;

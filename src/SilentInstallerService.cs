@@ -271,14 +271,16 @@ namespace InstInterface
                 return true;
 
             string keyPath = @"SOFTWARE\CyneRex\" + exProduct.Locale + @"\" + exProduct.Name + @"\" + exProduct.Version;
-            var saleIDSubKey = Registry.CurrentUser.OpenSubKey(keyPath);
-            if (saleIDSubKey == null)
-                return false;
-            var currentSubKeyValue = saleIDSubKey.GetValue("SaleID");
-            if (currentSubKeyValue == null)
-                return false;
+            using (var saleIDSubKey = Registry.CurrentUser.OpenSubKey(keyPath))
+            {
+                if (saleIDSubKey == null)
+                    return false;
+                var currentSubKeyValue = saleIDSubKey.GetValue("SaleID");
+                if (currentSubKeyValue == null)
+                    return false;
 
-            return currentSubKeyValue.ToString() == SaleID;
+                return currentSubKeyValue.ToString() == SaleID;
+            }
         }
 
         /// <summary>
