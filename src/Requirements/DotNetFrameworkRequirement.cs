@@ -89,29 +89,29 @@ namespace InstInterface.Requirements
                 if (installedVersions != null)
                 {
                     RegistryKey netVersion = installedVersions.OpenSubKey("v2.0.50727");
-                    // The cast assumes Install is a DWORD. A missing value gives null, and the
-                    // cast then throws, which stops all later checks through the catch below.
-                    if (netVersion != null && (int)netVersion.GetValue("Install") == 1)
+                    // The cast assumes Install is a DWORD. A missing value reads as 0, so the later
+                    // checks still run; a value of another kind throws into the catch below.
+                    if (netVersion != null && (int)netVersion.GetValue("Install", 0) == 1)
                         verslist.Add(".NETFramework,Version=v2.0");
 
                     netVersion = installedVersions.OpenSubKey("v3.0\\Setup");
-                    if (netVersion != null && (int)netVersion.GetValue("InstallSuccess") == 1)
+                    if (netVersion != null && (int)netVersion.GetValue("InstallSuccess", 0) == 1)
                         verslist.Add("v3.0\\Setup");
 
                     netVersion = installedVersions.OpenSubKey("v3.5");
-                    if (netVersion != null && (int)netVersion.GetValue("Install") == 1)
+                    if (netVersion != null && (int)netVersion.GetValue("Install", 0) == 1)
                         verslist.Add("v3.5");
 
                     // If 4 Full is installed, both the "v4" and "v4.0" labels end up in the list.
                     // VersionDotNet must match one of these strings exactly.
                     netVersion = installedVersions.OpenSubKey("v4\\Full");
-                    if (netVersion != null && (int)netVersion.GetValue("Install") == 1)
+                    if (netVersion != null && (int)netVersion.GetValue("Install", 0) == 1)
                         verslist.Add(".NETFramework,Version=v4");
                     {
                         netVersion = installedVersions.OpenSubKey("v4\\Full");
                         if (netVersion != null)
                         {
-                            if ((int)netVersion.GetValue("Install") == 1)
+                            if ((int)netVersion.GetValue("Install", 0) == 1)
                                 verslist.Add(".NETFramework,Version=v4.0");
 
                             // Release is a growing build number. Each threshold adds one more
@@ -219,10 +219,13 @@ namespace InstInterface.Requirements
                         Arguments = Parameters
                     };
 
-                    var setupProcess = new Process { StartInfo = processInfo };
-                    setupProcess.Start();
-                    setupProcess.WaitForExit();
-                    int setupCode = setupProcess.ExitCode;
+                    int setupCode;
+                    using (var setupProcess = new Process { StartInfo = processInfo })
+                    {
+                        setupProcess.Start();
+                        setupProcess.WaitForExit();
+                        setupCode = setupProcess.ExitCode;
+                    }
                     // If SuccessCodes is null or empty, any exit code counts as success.
                     if (SuccessCodes != null && SuccessCodes.Count > 0 && !SuccessCodes.Contains(setupCode))
                     {

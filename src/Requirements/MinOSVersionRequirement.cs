@@ -117,10 +117,11 @@ namespace InstInterface.Requirements
             try
             {
                 string[] osver = versions[Version].Split(new char[] { '.' });
-                // The service pack becomes the fourth part of the version. For example, XP with
-                // SP2 gives 5.1.2600.2. The OS version is compared part by part, so a later build
-                // passes whatever its revision is.
-                System.Version minVers = new System.Version(int.Parse(osver[0]), int.Parse(osver[1]), int.Parse(osver[2]), ServicePack);
+                // The service pack becomes the fourth part of the version, shifted into the high
+                // 16 bits as the OS reports it. For example, XP with SP2 gives 5.1.2600.131072. The
+                // OS version is compared part by part, so a later build passes whatever its
+                // revision is.
+                System.Version minVers = new System.Version(int.Parse(osver[0]), int.Parse(osver[1]), int.Parse(osver[2]), ServicePack << 16);
                 // The result of the comparison is logged even when it is false.
                 isAvailable = Environment.OSVersion.Version.CompareTo(minVers) >= 0;
                 Logger.Write("Проверка требований [" + Name + " ] завершилась успешно: " + isAvailable);

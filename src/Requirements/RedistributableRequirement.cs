@@ -194,7 +194,7 @@ namespace InstInterface.Requirements
                     ZipArchiveEntry entry = null;
                     using (MemoryStream ms = new MemoryStream(content))
                     {
-                        using (ZipArchive arhive = new ZipArchive(ms, ZipArchiveMode.Update))
+                        using (ZipArchive arhive = new ZipArchive(ms, ZipArchiveMode.Read))
                         {
                             foreach (var arhEntry in arhive.Entries)
 	                        {
@@ -207,8 +207,9 @@ namespace InstInterface.Requirements
                             // The file is written to the temp folder under the name it was matched by.
                             tempFilePath = string.Format(@"{0}\{1}", tempDir, entry.Name);
                             using (var output = File.Create(tempFilePath))
+                            using (var input = entry.Open())
                             {
-                                entry.Open().CopyTo(output);
+                                input.CopyTo(output);
                             }
                         }
                     }
@@ -223,10 +224,12 @@ namespace InstInterface.Requirements
                     Arguments = Parameters,
                 };
 
-                var setupProcess = new Process { StartInfo = processInfo };
-                setupProcess.Start();
-                setupProcess.WaitForExit();
-                setupCode = setupProcess.ExitCode;
+                using (var setupProcess = new Process { StartInfo = processInfo })
+                {
+                    setupProcess.Start();
+                    setupProcess.WaitForExit();
+                    setupCode = setupProcess.ExitCode;
+                }
                 // If SuccessCodes is null or empty, every exit code counts as success.
                 if (SuccessCodes != null && SuccessCodes.Count > 0 && !SuccessCodes.Contains(setupCode))
                 {

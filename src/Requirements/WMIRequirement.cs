@@ -29,10 +29,13 @@ namespace InstInterface.Requirements
         {
             try
             {
-                ManagementObjectSearcher mos = new ManagementObjectSearcher("select * from " + request);
-                // ToString is called on the result only to make the query run. Its value is not
-                // used.
-                mos.Get().ToString();
+                using (ManagementObjectSearcher mos = new ManagementObjectSearcher("select * from " + request))
+                using (ManagementObjectCollection result = mos.Get())
+                {
+                    // ToString is called on the result only to make the query run. Its value is
+                    // not used.
+                    result.ToString();
+                }
             }
             catch (Exception ex)
             {

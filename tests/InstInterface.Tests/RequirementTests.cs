@@ -25,7 +25,8 @@ namespace InstInterface.Tests
         {
             var min = new MinOSVersionRequirement { Version = MinOSVersionRequirement.OSNamesEnum.Windows7OrWindows2008R2, ServicePack = 1 };
             min.Define();
-            bool met = Environment.OSVersion.Version >= new Version(6, 1, 7600, 1);
+            // The OS reports its service pack in the high 16 bits of the revision.
+            bool met = Environment.OSVersion.Version >= new Version(6, 1, 7600, 1 << 16);
             Assert.Equal(met, min.IsAvailable);
             Assert.Equal(met, min.WarningText == null);
 
@@ -64,6 +65,8 @@ namespace InstInterface.Tests
             {
                 setup.SetValue("InstallSuccess", 1);
             }
+            // A version key without its Install value does not stop the scan.
+            Registry.LocalMachine.CreateSubKey(ndp + @"\v2.0.50727").Close();
             TestData.LoadProductResources(new Dictionary<string, byte[]> { { "netfx.exe", TestData.Recorder() } });
             // Exit codes here stop at 255, so 101 stands for a reboot code such as 3010.
             Func<string, string, DotNetFrameworkRequirement> check = (version, parameters) =>
