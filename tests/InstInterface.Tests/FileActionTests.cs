@@ -7,7 +7,7 @@ using Xunit;
 namespace InstInterface.Tests
 {
     /// <summary>
-    /// Jobs 7 to 10: copy, back up, save and licence actions.
+    /// Copy, back up, save and licence actions.
     /// </summary>
     public class FileActionTests : System.IDisposable
     {

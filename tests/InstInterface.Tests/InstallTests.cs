@@ -9,7 +9,7 @@ using Xunit;
 namespace InstInterface.Tests
 {
     /// <summary>
-    /// Jobs 2 to 6: install, uninstall, update and reinstall, rollback, shortcuts.
+    /// Install, uninstall, update and reinstall, rollback, shortcuts.
     /// </summary>
     public class InstallTests : IDisposable
     {

@@ -10,7 +10,7 @@ using Xunit;
 namespace InstInterface.Tests
 {
     /// <summary>
-    /// Jobs 12 to 15: bundled programs, ngen, library registering, stopping processes.
+    /// Bundled programs, ngen, library registering, stopping processes.
     /// </summary>
     public class ProgramTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace InstInterface.Tests
 {
     /// <summary>
-    /// Job 17: requirement checks, judged against this machine.
+    /// Requirement checks, judged against this machine.
     /// </summary>
     public class RequirementTests
     {

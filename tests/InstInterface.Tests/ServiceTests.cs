@@ -11,7 +11,7 @@ using Xunit;
 namespace InstInterface.Tests
 {
     /// <summary>
-    /// Jobs 18, 20 and 21: silent install service, utilities, product descriptions.
+    /// Silent install service, utilities, product descriptions.
     /// </summary>
     public class ServiceTests : IDisposable
     {

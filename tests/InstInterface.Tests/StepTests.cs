@@ -10,7 +10,7 @@ using Xunit;
 namespace InstInterface.Tests
 {
     /// <summary>
-    /// Jobs 11, 16, 19 and 22: XML settings import, composed steps, registry dump, product resources.
+    /// XML settings import, composed steps, registry dump, product resources.
     /// </summary>
     public class StepTests
     {
