@@ -65,7 +65,7 @@ namespace InstInterface
                         // Each line reads timestamp/process id/status/message, with the id padded
                         // to five digits. For example, process 42 appears as 00042.
                         string str = DateTime.Now.ToString("dd/MM/yyyyWWHH:mm:ss,fffff",
-                                        (IFormatProvider)Logger.culture) + "/" + Logger.ProcessId.ToString("00000") + "/";
+                                        Logger.culture) + "/" + Logger.ProcessId.ToString("00000") + "/";
                         switch (status)
                         {
                             case Logger.MessageStatus.Debug:

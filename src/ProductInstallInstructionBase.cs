@@ -260,7 +260,7 @@ namespace InstInterface
         // 40, 70 give ends 40, 70, 100.
         actions[actionNumber].EndPercent = actionNumber < actions.Count - 1
                                              ? actions[actionNumber + 1].StartPercent
-                                             : (int)100;
+                                             : 100;
         try
         {
           Logger.Write(string.Format("Do action : {0}", actions[actionNumber].Name));

@@ -29,12 +29,12 @@ namespace InstInterface.InstallerActions
         {
             try
             {
-                string subkey = string.Format(Resources.keyUninstall_template, (object)Product.ProductDescription.Name, (object)Product.ProductDescription.Locale, (object)Product.ProductDescription.Version);
+                string subkey = string.Format(Resources.keyUninstall_template, Product.ProductDescription.Name, Product.ProductDescription.Locale, Product.ProductDescription.Version);
                 // The install path gets a trailing backslash so file names can be appended
                 // directly. For example, "C:\Prog" becomes "C:\Prog\", and the uninstaller path is
                 // that plus its file name.
-                string str1 = string.Format(Resources.valueDisplayString_template, this.Processor.InstallPath.EndsWith("\\") ? (object)this.Processor.InstallPath : (object)(this.Processor.InstallPath + "\\"), (object)Product.ProductDescription.Locale, (object)Product.ProductDescription.Name, (object)Product.ProductDescription.Version);
-                string name = string.Format(Resources.keyCatalogRegister_template, (object)Product.ProductDescription.Locale, (object)Product.ProductDescription.Name, (object)Product.ProductDescription.Version);
+                string str1 = string.Format(Resources.valueDisplayString_template, this.Processor.InstallPath.EndsWith("\\") ? this.Processor.InstallPath : this.Processor.InstallPath + "\\", Product.ProductDescription.Locale, Product.ProductDescription.Name, Product.ProductDescription.Version);
+                string name = string.Format(Resources.keyCatalogRegister_template, Product.ProductDescription.Locale, Product.ProductDescription.Name, Product.ProductDescription.Version);
                 this.Processor.ReportProgress("descWriteUninstall", this.StartPercent, true);
                 string[] subKeyNames;
                 // This key is created when missing and only read for its subkey names, and it is
@@ -46,7 +46,7 @@ namespace InstInterface.InstallerActions
                 string str2 = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + Product.ProductDescription.Manufacturer;
                 // The manufacturer key is opened for writing if it is listed, and created
                 // otherwise.
-                using (RegistryKey registryKey = new List<string>((IEnumerable<string>)subKeyNames).Contains(Product.ProductDescription.Manufacturer) ? Registry.CurrentUser.OpenSubKey(str2, true) : Registry.CurrentUser.CreateSubKey(str2))
+                using (RegistryKey registryKey = new List<string>(subKeyNames).Contains(Product.ProductDescription.Manufacturer) ? Registry.CurrentUser.OpenSubKey(str2, true) : Registry.CurrentUser.CreateSubKey(str2))
                 {
                     // Leftovers from an earlier install are removed before writing. Both delete
                     // calls throw when the key is absent, so a failure is only logged and a first
@@ -72,18 +72,18 @@ namespace InstInterface.InstallerActions
                     // overwritten in place.
                     using (RegistryKey registryKey2 = registryKey.CreateSubKey(name))
                     {
-                        registryKey2.SetValue(Resources.valueProductType, (object)Product.ProductDescription.TypeID);
-                        registryKey2.SetValue(Resources.valueProductVersion, (object)Product.ProductDescription.Version);
-                        registryKey2.SetValue(Resources.valueProductLocale, (object)Product.ProductDescription.Locale);
+                        registryKey2.SetValue(Resources.valueProductType, Product.ProductDescription.TypeID);
+                        registryKey2.SetValue(Resources.valueProductVersion, Product.ProductDescription.Version);
+                        registryKey2.SetValue(Resources.valueProductLocale, Product.ProductDescription.Locale);
                         // This is the Int64 from DateTime.ToBinary. Readers must decode it with
                         // DateTime.FromBinary, not as ticks or a date string.
-                        registryKey2.SetValue(Resources.valueBuildDate, (object)Product.ProductDescription.BuildDate.ToBinary());
-                        registryKey2.SetValue(Resources.valueBuildId, (object)Product.ProductDescription.BuildId);
-                        registryKey2.SetValue(Resources.valueInstallDir, (object)str1);
+                        registryKey2.SetValue(Resources.valueBuildDate, Product.ProductDescription.BuildDate.ToBinary());
+                        registryKey2.SetValue(Resources.valueBuildId, Product.ProductDescription.BuildId);
+                        registryKey2.SetValue(Resources.valueInstallDir, str1);
                         // SaleId is written only when it has non-whitespace text, so readers must
                         // allow the value to be missing.
                         if (!string.IsNullOrWhiteSpace(Product.SaleId))
-                            registryKey2.SetValue(Resources.valueSaleId, (object)Product.SaleId);
+                            registryKey2.SetValue(Resources.valueSaleId, Product.SaleId);
                     }
                 }
                 using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(Resources.keyUninstallRoot))
@@ -91,36 +91,36 @@ namespace InstInterface.InstallerActions
                     subKeyNames = registryKey.GetSubKeyNames();
                     // The uninstall root is created when missing, so the product entry below
                     // always has a parent.
-                    using (RegistryKey registryKey1 = (new List<string>((IEnumerable<string>)subKeyNames).Contains(Resources.keyMicrosoftWindows)
+                    using (RegistryKey registryKey1 = (new List<string>(subKeyNames).Contains(Resources.keyMicrosoftWindows)
                                                       ? Registry.CurrentUser.OpenSubKey(Resources.keySoftwareMicrosoftWindowsCurrentVersionUninstall, true)
                                                       :
                                                       Registry.CurrentUser.CreateSubKey(Resources.keySoftwareMicrosoftWindowsCurrentVersionUninstall)))
                     {
-                        using (RegistryKey registryKey2 = (new List<string>((IEnumerable<string>)
+                        using (RegistryKey registryKey2 = (new List<string>(
                                                              registryKey1.GetSubKeyNames()).Contains(subkey)
                                                           ? registryKey1.OpenSubKey(subkey, true)
                                                           : registryKey1.CreateSubKey(subkey)))
                         {
                             // The display name is the entry's own subkey name.
-                            registryKey2.SetValue(Resources.valueDisplayName, (object)subkey, RegistryValueKind.String);
-                            registryKey2.SetValue(Resources.valueInstallLocation, (object)str1);
+                            registryKey2.SetValue(Resources.valueDisplayName, subkey, RegistryValueKind.String);
+                            registryKey2.SetValue(Resources.valueInstallLocation, str1);
                             // This relies on the trailing backslash added to the install path
                             // above.
-                            registryKey2.SetValue(Resources.valueUninstallString, (object)(str1 + Resources.uninstExeFileName), RegistryValueKind.String);
+                            registryKey2.SetValue(Resources.valueUninstallString, str1 + Resources.uninstExeFileName, RegistryValueKind.String);
                             if (!string.IsNullOrEmpty(subkey))
-                                registryKey2.SetValue(Resources.valueDisplayVersion, (object)Product.ProductDescription.Version, RegistryValueKind.String);
+                                registryKey2.SetValue(Resources.valueDisplayVersion, Product.ProductDescription.Version, RegistryValueKind.String);
                             if (!string.IsNullOrEmpty(Product.ProductDescription.Manufacturer))
-                                registryKey2.SetValue(Resources.valuePublisher, (object)Product.ProductDescription.Manufacturer, RegistryValueKind.String);
+                                registryKey2.SetValue(Resources.valuePublisher, Product.ProductDescription.Manufacturer, RegistryValueKind.String);
                             // The icon path is built from the install folder, and the icon value
                             // is written only when an icon name is set.
                             if (Product.ProductDescription.UninstallIconName != null)
-                                registryKey2.SetValue(Resources.valueDisplayIcon, (object)(str1 + Product.ProductDescription.UninstallIconName), RegistryValueKind.String);
+                                registryKey2.SetValue(Resources.valueDisplayIcon, str1 + Product.ProductDescription.UninstallIconName, RegistryValueKind.String);
                             if (!string.IsNullOrEmpty(Product.ProductDescription.HelpLink))
-                                registryKey2.SetValue(Resources.valueHelpLink, (object)Product.ProductDescription.HelpLink);
+                                registryKey2.SetValue(Resources.valueHelpLink, Product.ProductDescription.HelpLink);
                             if (!string.IsNullOrEmpty(Product.ProductDescription.URLInfoAbout))
-                                registryKey2.SetValue(Resources.valueURLInfoAbout, (object)Product.ProductDescription.URLInfoAbout);
+                                registryKey2.SetValue(Resources.valueURLInfoAbout, Product.ProductDescription.URLInfoAbout);
                             if (!string.IsNullOrEmpty(Product.ProductDescription.URLUpdateInfo))
-                                registryKey2.SetValue(Resources.valueURLUpdateInfo, (object)Product.ProductDescription.URLUpdateInfo);
+                                registryKey2.SetValue(Resources.valueURLUpdateInfo, Product.ProductDescription.URLUpdateInfo);
                         }
                     }
                 }
@@ -142,8 +142,8 @@ namespace InstInterface.InstallerActions
         {
             try
             {
-                string subkey = string.Format(Resources.keyUninstall_template, (object)Product.ProductDescription.Name, (object)Product.ProductDescription.Locale, (object)Product.ProductDescription.Version);
-                string name = string.Format(Resources.keyCatalogRegister_template, (object)Product.ProductDescription.Locale, (object)Product.ProductDescription.Name, (object)Product.ProductDescription.Version);
+                string subkey = string.Format(Resources.keyUninstall_template, Product.ProductDescription.Name, Product.ProductDescription.Locale, Product.ProductDescription.Version);
+                string name = string.Format(Resources.keyCatalogRegister_template, Product.ProductDescription.Locale, Product.ProductDescription.Name, Product.ProductDescription.Version);
                 using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + Product.ProductDescription.Manufacturer, true))
                     registryKey.DeleteSubKeyTree(name);
                 using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(Resources.keySoftwareMicrosoftWindowsCurrentVersionUninstall, true))

@@ -46,8 +46,8 @@ namespace InstInterface.InstallerActions
             this.currentPercent = this.StartPercent;
             // Exact type checks split files from folders, so any other FileSystemInfo subclass is
             // ignored.
-            List<FileInfo> fileInfoList = new List<FileInfo>(this.PathList.FindAll((Predicate<FileSystemInfo>)(e => e.GetType() == typeof(FileInfo))).Cast<FileInfo>());
-            List<DirectoryInfo> directoryInfoList = new List<DirectoryInfo>(this.PathList.FindAll((Predicate<FileSystemInfo>)(e => e.GetType() == typeof(DirectoryInfo))).Cast<DirectoryInfo>());
+            List<FileInfo> fileInfoList = new List<FileInfo>(this.PathList.FindAll(e => e.GetType() == typeof(FileInfo)).Cast<FileInfo>());
+            List<DirectoryInfo> directoryInfoList = new List<DirectoryInfo>(this.PathList.FindAll(e => e.GetType() == typeof(DirectoryInfo)).Cast<DirectoryInfo>());
             for (int index = 0; index < fileInfoList.Count; ++index)
             {
                 try
@@ -67,7 +67,7 @@ namespace InstInterface.InstallerActions
             }
             // Longest paths go first so nested folders are removed before their parents. A
             // non-recursive Directory.Delete fails on any folder that still has contents.
-            directoryInfoList.Sort((Comparison<DirectoryInfo>)((left, right) => right.FullName.Length.CompareTo(left.FullName.Length)));
+            directoryInfoList.Sort((left, right) => right.FullName.Length.CompareTo(left.FullName.Length));
             for (int index = 0; index < directoryInfoList.Count; ++index)
             {
                 try

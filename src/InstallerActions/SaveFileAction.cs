@@ -56,7 +56,7 @@ namespace InstInterface.InstallerActions
             }
             catch (Exception ex)
             {
-                Logger.Write(string.Format("pathSaveFileInfo", (object)this.Name, (object)ex), ex);
+                Logger.Write(string.Format("pathSaveFileInfo", this.Name, ex), ex);
                 // Processor may be unset. In that case the failure is only logged and Do still
                 // returns false.
                 if (this.Processor != null)

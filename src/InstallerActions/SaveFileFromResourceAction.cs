@@ -74,13 +74,13 @@ namespace InstInterface.InstallerActions
                 if (this.NeedRegister)
                     return this.RegisterFiles(new List<FileSystemInfo>()
           {
-            (FileSystemInfo) new System.IO.FileInfo(this.FilePath)
+            new System.IO.FileInfo(this.FilePath)
           }, this.EndPercent, this.EndPercent);
                 return true;
             }
             catch (Exception ex)
             {
-                Logger.Write(string.Format("pathSaveFileInfo", (object)this.Name, (object)ex), ex);
+                Logger.Write(string.Format("pathSaveFileInfo", this.Name, ex), ex);
                 // When Processor is null, the failure is only logged.
                 Processor?.InstallProcessError("descSave" + this.Name +
                                                "error", ex.Message);
@@ -97,7 +97,7 @@ namespace InstInterface.InstallerActions
                 System.IO.File.Delete(this.FilePath);
                 this.UnRegisterFiles(new List<FileSystemInfo>()
         {
-          (FileSystemInfo) new System.IO.FileInfo(this.FilePath)
+          new System.IO.FileInfo(this.FilePath)
         });
             }
             catch (Exception ex)

@@ -110,9 +110,9 @@ namespace InstInterface.InstallerActions
                     {
                         string str2 = this.Processor == null ? this.CustomInstallDir : this.Processor.InstallPath;
                         ProductDescription productDescription = this.Product == null ? this.CustomProduct : this.Product.ProductDescription;
-                        str1 = string.Format(Resources.pathLicenses, (object)str2,
-                            (object)productDescription.Locale, (object)productDescription.Name,
-                            (object)productDescription.Version, this.LocalExtractDirectory);
+                        str1 = string.Format(Resources.pathLicenses, str2,
+                            productDescription.Locale, productDescription.Name,
+                            productDescription.Version, this.LocalExtractDirectory);
                     }
                     else
                     {
@@ -122,12 +122,12 @@ namespace InstInterface.InstallerActions
                         str1 = this.CustomSaveDir;
                     }
                     stringList.Add(str1);
-                    this.compositeAction.Actions.Add((InstallerAction)new SaveFileAction()
+                    this.compositeAction.Actions.Add(new SaveFileAction()
                     {
                         SavePath = str1,
                         FileContent = license.Content
                     });
-                    this.compositeAction.Actions.Add((InstallerAction)new ExtractFilesAction()
+                    this.compositeAction.Actions.Add(new ExtractFilesAction()
                     {
                         // Unpacks files only, next to the archive itself, and registers the
                         // extracted files.
@@ -137,7 +137,7 @@ namespace InstInterface.InstallerActions
                         FilesOnly = true
                     });
                     // Always succeeds. It only adds a named step after each license.
-                    this.compositeAction.Actions.Add((InstallerAction)new CustomAction()
+                    this.compositeAction.Actions.Add(new CustomAction()
                     {
                         CustomName = "lastActSetLicense",
                         DoFunc = (() => true)

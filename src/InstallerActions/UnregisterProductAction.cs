@@ -46,13 +46,13 @@ namespace InstInterface.InstallerActions
             string subkey1 = productDescription.OldInstallStyle
                 ? productDescription.Name
                 : string.Format(Resources.keyUninstall_template,
-                    (object)productDescription.Name, (object)productDescription.Locale,
-                    (object)productDescription.Version);
+                    productDescription.Name, productDescription.Locale,
+                    productDescription.Version);
             string subkey2 = productDescription.OldInstallStyle
                 ? productDescription.Name
                 : string.Format(Resources.keyCatalogRegister_template,
-                    (object)productDescription.Locale, (object)productDescription.Name,
-                    (object)productDescription.Version);
+                    productDescription.Locale, productDescription.Name,
+                    productDescription.Version);
             // The dumps are cleared so a repeated Do never restores keys from an earlier run.
             this.keyDumps.Clear();
             try

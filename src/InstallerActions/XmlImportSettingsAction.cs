@@ -66,12 +66,11 @@ namespace InstInterface.InstallerActions
                 string str = import.ConfigSearch.Replace('/', Path.DirectorySeparatorChar);
                 // Matching is by path suffix, so "app.xml" also matches "myapp.xml". Only FileInfo
                 // entries count.
-                List<FileSystemInfo> list1 = this.SourceFiles.FindAll((Predicate<FileSystemInfo>)
-                    (f => f.GetType() == typeof(FileInfo) && f.FullName.EndsWith(str)));
+                List<FileSystemInfo> list1 = this.SourceFiles.FindAll(f => f.GetType() == typeof(FileInfo) && f.FullName.EndsWith(str));
                 // With no source file, the entry is skipped with a warning.
                 if (list1.Count == 0)
                 {
-                    Logger.Write(string.Format("XmlImportWarnNoSourceFile", (object)str),
+                    Logger.Write(string.Format("XmlImportWarnNoSourceFile", str),
                         Logger.MessageStatus.Warning);
                 }
                 else
@@ -79,18 +78,18 @@ namespace InstInterface.InstallerActions
                     // More than one match throws and ends the whole Do. Targets already changed by
                     // earlier entries stay changed.
                     if (list1.Count >= 2)
-                        throw new ArgumentException(string.Format("XmlImportErrMoreOneSourceFile", (object)str));
+                        throw new ArgumentException(string.Format("XmlImportErrMoreOneSourceFile", str));
                     FileSystemInfo fileSystemInfo1 = list1[0];
-                    List<FileSystemInfo> list2 = this.TargetFiles.FindAll((Predicate<FileSystemInfo>)(f => f.GetType() == typeof(FileInfo) && f.FullName.EndsWith(str)));
+                    List<FileSystemInfo> list2 = this.TargetFiles.FindAll(f => f.GetType() == typeof(FileInfo) && f.FullName.EndsWith(str));
                     if (list2.Count == 0)
                     {
-                        Logger.Write(string.Format("XmlImportWarnNoTargetFile", (object)str),
+                        Logger.Write(string.Format("XmlImportWarnNoTargetFile", str),
                             Logger.MessageStatus.Warning);
                     }
                     else
                     {
                         if (list2.Count >= 2)
-                            throw new ArgumentException(string.Format("XmlImportErrMoreOneTargetFile", (object)str));
+                            throw new ArgumentException(string.Format("XmlImportErrMoreOneTargetFile", str));
                         FileSystemInfo fileSystemInfo2 = list2[0];
                         // With no parameters, the source file overwrites the target. A copy
                         // failure is only logged.
@@ -100,7 +99,7 @@ namespace InstInterface.InstallerActions
                             {
                                 File.Copy(fileSystemInfo1.FullName, fileSystemInfo2.FullName, true);
                                 Logger.Write(string.Format("ArgInfo1Arg1XmlImport",
-                                    (object)fileSystemInfo1.FullName, (object)fileSystemInfo2.FullName));
+                                    fileSystemInfo1.FullName, fileSystemInfo2.FullName));
                             }
                             catch (Exception ex)
                             {
@@ -121,10 +120,10 @@ namespace InstInterface.InstallerActions
                                 // target may differ.
                                 using (StreamReader streamReader = new StreamReader(fileSystemInfo1.FullName,
                                            Utils.DetectEncodingUtf8OrAnsi(fileSystemInfo1.FullName)))
-                                    xmlDocument1.Load((TextReader)streamReader);
+                                    xmlDocument1.Load(streamReader);
                                 using (StreamReader streamReader = new StreamReader(fileSystemInfo2.FullName,
                                            Utils.DetectEncodingUtf8OrAnsi(fileSystemInfo2.FullName)))
-                                    xmlDocument2.Load((TextReader)streamReader);
+                                    xmlDocument2.Load(streamReader);
                             }
                             catch (Exception ex)
                             {
@@ -148,17 +147,17 @@ namespace InstInterface.InstallerActions
                                         // children with a single text node.
                                         xmlNode2.InnerText = xmlNode1.InnerText;
                                         Logger.Write(string.Format("InfoXmlImportNodeCopied",
-                                            (object)fileSystemInfo1.FullName, (object)fileSystemInfo2.FullName,
-                                            (object)paras.NodeSearch, (object)xmlNode2.InnerText));
+                                            fileSystemInfo1.FullName, fileSystemInfo2.FullName,
+                                            paras.NodeSearch, xmlNode2.InnerText));
                                     }
                                     else
                                     {
                                         xmlNode2.Attributes[paras.AttributeName].Value =
                                             xmlNode1.Attributes[paras.AttributeName].Value;
                                         Logger.Write(string.Format("InfoXmlImportAttributeCopied",
-                                            (object)fileSystemInfo1.FullName, (object)fileSystemInfo2.FullName,
-                                            (object)paras.NodeSearch, (object)paras.AttributeName,
-                                            (object)xmlNode2.Attributes[paras.AttributeName].Value));
+                                            fileSystemInfo1.FullName, fileSystemInfo2.FullName,
+                                            paras.NodeSearch, paras.AttributeName,
+                                            xmlNode2.Attributes[paras.AttributeName].Value));
                                     }
                                 }
                                 catch (Exception ex)
