@@ -64,27 +64,26 @@ namespace InstInterface
                     {
                         // Each line reads timestamp/process id/status/message, with the id padded
                         // to five digits. For example, process 42 appears as 00042.
-                        string str = DateTime.Now.ToString("dd/MM/yyyyWWHH:mm:ss,fffff",
+                        string line = DateTime.Now.ToString("dd/MM/yyyyWWHH:mm:ss,fffff",
                                         Logger.culture) + "/" + Logger.ProcessId.ToString("00000") + "/";
                         switch (status)
                         {
                             case Logger.MessageStatus.Debug:
-                                str += "Debug";
+                                line += "Debug";
                                 break;
                             case Logger.MessageStatus.Warning:
-                                str += "Warning";
+                                line += "Warning";
                                 break;
                             case Logger.MessageStatus.Error:
-                                str += "Error";
+                                line += "Error";
                                 break;
                             default:
-                                str += "Message";
+                                line += "Message";
                                 break;
                         }
                         // Line breaks become dashes so one message always takes exactly one log
                         // line.
-                        string message1 = str + "/" + message.Replace("\r\n", "-").Replace("\n", "-");
-                        streamWriter.WriteLine(message1);
+                        streamWriter.WriteLine(line + "/" + message.Replace("\r\n", "-").Replace("\n", "-"));
                     }
                 }
                 catch

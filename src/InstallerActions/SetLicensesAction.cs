@@ -91,7 +91,6 @@ namespace InstInterface.InstallerActions
 
         public override bool Do()
         {
-            List<string> stringList = new List<string>();
             // Licenses itself must be set. Null entries inside it are logged as errors and
             // skipped.
             foreach (ILicense license in this.Licenses)
@@ -102,15 +101,15 @@ namespace InstInterface.InstallerActions
                 }
                 else
                 {
-                    string str1;
+                    string archivePath;
                     // Without CustomSaveDir, the archive path comes from the install path and
                     // product description. CustomInstallDir and CustomProduct are used when
                     // Processor or Product is unset.
                     if (string.IsNullOrEmpty(this.CustomSaveDir))
                     {
-                        string str2 = this.Processor == null ? this.CustomInstallDir : this.Processor.InstallPath;
+                        string installPath = this.Processor == null ? this.CustomInstallDir : this.Processor.InstallPath;
                         ProductDescription productDescription = this.Product == null ? this.CustomProduct : this.Product.ProductDescription;
-                        str1 = string.Format(Resources.pathLicenses, str2,
+                        archivePath = string.Format(Resources.pathLicenses, installPath,
                             productDescription.Locale, productDescription.Name,
                             productDescription.Version, this.LocalExtractDirectory);
                     }
@@ -119,20 +118,19 @@ namespace InstInterface.InstallerActions
                         // With CustomSaveDir set, every license is saved to this same path. The
                         // composite runs each license's save and extract before moving to the next
                         // license.
-                        str1 = this.CustomSaveDir;
+                        archivePath = this.CustomSaveDir;
                     }
-                    stringList.Add(str1);
                     this.compositeAction.Actions.Add(new SaveFileAction()
                     {
-                        SavePath = str1,
+                        SavePath = archivePath,
                         FileContent = license.Content
                     });
                     this.compositeAction.Actions.Add(new ExtractFilesAction()
                     {
                         // Unpacks files only, next to the archive itself, and registers the
                         // extracted files.
-                        TargetDir = Path.GetDirectoryName(str1),
-                        ArchivePath = str1,
+                        TargetDir = Path.GetDirectoryName(archivePath),
+                        ArchivePath = archivePath,
                         NeedRegister = true,
                         FilesOnly = true
                     });

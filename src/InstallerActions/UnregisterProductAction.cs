@@ -43,12 +43,12 @@ namespace InstInterface.InstallerActions
             // Updated, when set, takes precedence over the current product's description.
             ProductDescription productDescription = this.Updated ?? Product.ProductDescription;
             // With OldInstallStyle, both keys are the bare product name and no template is used.
-            string subkey1 = productDescription.OldInstallStyle
+            string uninstallKeyName = productDescription.OldInstallStyle
                 ? productDescription.Name
                 : string.Format(Resources.keyUninstall_template,
                     productDescription.Name, productDescription.Locale,
                     productDescription.Version);
-            string subkey2 = productDescription.OldInstallStyle
+            string catalogKeyName = productDescription.OldInstallStyle
                 ? productDescription.Name
                 : string.Format(Resources.keyCatalogRegister_template,
                     productDescription.Locale, productDescription.Name,
@@ -57,31 +57,31 @@ namespace InstInterface.InstallerActions
             this.keyDumps.Clear();
             try
             {
-                using (RegistryKey registryKey1 =
+                using (RegistryKey manufacturerKey =
                     Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" +
                                                     productDescription.Manufacturer, true))
                 {
                     // A missing key adds no dump, so Undo restores only what existed.
-                    using (RegistryKey registryKey2 = registryKey1.OpenSubKey(subkey2))
+                    using (RegistryKey catalogKey = manufacturerKey.OpenSubKey(catalogKeyName))
                     {
-                        if (registryKey2 != null)
-                            this.keyDumps.Add(RegistryUtilities.DumpKey(registryKey2));
+                        if (catalogKey != null)
+                            this.keyDumps.Add(RegistryUtilities.DumpKey(catalogKey));
                     }
                     // An absent catalog key is no failure, so the uninstall entry below is still
                     // removed. Other failures stop the remaining deletions and are logged, and Do
                     // still returns true. Processor must be set before Do.
-                    registryKey1.DeleteSubKeyTree(subkey2, false);
+                    manufacturerKey.DeleteSubKeyTree(catalogKeyName, false);
                 }
-                using (RegistryKey registryKey1 =
+                using (RegistryKey uninstallKey =
                     Registry.CurrentUser.OpenSubKey(Resources.keySoftwareMicrosoftWindowsCurrentVersionUninstall,
                         true))
                 {
-                    using (RegistryKey registryKey2 = registryKey1.OpenSubKey(subkey1))
+                    using (RegistryKey entryKey = uninstallKey.OpenSubKey(uninstallKeyName))
                     {
-                        if (registryKey2 != null)
-                            this.keyDumps.Add(RegistryUtilities.DumpKey(registryKey2));
+                        if (entryKey != null)
+                            this.keyDumps.Add(RegistryUtilities.DumpKey(entryKey));
                     }
-                    registryKey1.DeleteSubKey(subkey1);
+                    uninstallKey.DeleteSubKey(uninstallKeyName);
                 }
             }
             catch (Exception ex)

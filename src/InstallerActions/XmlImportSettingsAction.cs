@@ -63,43 +63,43 @@ namespace InstInterface.InstallerActions
             {
                 // Forward slashes become the system's separator so the search matches full paths.
                 // For example, "conf/app.xml" matches "...\conf\app.xml" on Windows.
-                string str = import.ConfigSearch.Replace('/', Path.DirectorySeparatorChar);
+                string search = import.ConfigSearch.Replace('/', Path.DirectorySeparatorChar);
                 // Matching is by path suffix, so "app.xml" also matches "myapp.xml". Only FileInfo
                 // entries count.
-                List<FileSystemInfo> list1 = this.SourceFiles.FindAll(f => f.GetType() == typeof(FileInfo) && f.FullName.EndsWith(str));
+                List<FileSystemInfo> sourceMatches = this.SourceFiles.FindAll(f => f.GetType() == typeof(FileInfo) && f.FullName.EndsWith(search));
                 // With no source file, the entry is skipped with a warning.
-                if (list1.Count == 0)
+                if (sourceMatches.Count == 0)
                 {
-                    Logger.Write(string.Format("XmlImportWarnNoSourceFile", str),
+                    Logger.Write(string.Format("XmlImportWarnNoSourceFile", search),
                         Logger.MessageStatus.Warning);
                 }
                 else
                 {
                     // More than one match throws and ends the whole Do. Targets already changed by
                     // earlier entries stay changed.
-                    if (list1.Count >= 2)
-                        throw new ArgumentException(string.Format("XmlImportErrMoreOneSourceFile", str));
-                    FileSystemInfo fileSystemInfo1 = list1[0];
-                    List<FileSystemInfo> list2 = this.TargetFiles.FindAll(f => f.GetType() == typeof(FileInfo) && f.FullName.EndsWith(str));
-                    if (list2.Count == 0)
+                    if (sourceMatches.Count >= 2)
+                        throw new ArgumentException(string.Format("XmlImportErrMoreOneSourceFile", search));
+                    FileSystemInfo sourceFile = sourceMatches[0];
+                    List<FileSystemInfo> targetMatches = this.TargetFiles.FindAll(f => f.GetType() == typeof(FileInfo) && f.FullName.EndsWith(search));
+                    if (targetMatches.Count == 0)
                     {
-                        Logger.Write(string.Format("XmlImportWarnNoTargetFile", str),
+                        Logger.Write(string.Format("XmlImportWarnNoTargetFile", search),
                             Logger.MessageStatus.Warning);
                     }
                     else
                     {
-                        if (list2.Count >= 2)
-                            throw new ArgumentException(string.Format("XmlImportErrMoreOneTargetFile", str));
-                        FileSystemInfo fileSystemInfo2 = list2[0];
+                        if (targetMatches.Count >= 2)
+                            throw new ArgumentException(string.Format("XmlImportErrMoreOneTargetFile", search));
+                        FileSystemInfo targetFile = targetMatches[0];
                         // With no parameters, the source file overwrites the target. A copy
                         // failure is only logged.
                         if (import.ParamsList == null || import.ParamsList.Count == 0)
                         {
                             try
                             {
-                                File.Copy(fileSystemInfo1.FullName, fileSystemInfo2.FullName, true);
+                                File.Copy(sourceFile.FullName, targetFile.FullName, true);
                                 Logger.Write(string.Format("ArgInfo1Arg1XmlImport",
-                                    fileSystemInfo1.FullName, fileSystemInfo2.FullName));
+                                    sourceFile.FullName, targetFile.FullName));
                             }
                             catch (Exception ex)
                             {
@@ -108,22 +108,22 @@ namespace InstInterface.InstallerActions
                         }
                         else
                         {
-                            XmlDocument xmlDocument1 = new XmlDocument();
-                            XmlDocument xmlDocument2 = new XmlDocument();
+                            XmlDocument sourceDocument = new XmlDocument();
+                            XmlDocument targetDocument = new XmlDocument();
                             // A null resolver keeps the loader from fetching external DTDs or
                             // entities.
-                            xmlDocument1.XmlResolver = null;
-                            xmlDocument2.XmlResolver = null;
+                            sourceDocument.XmlResolver = null;
+                            targetDocument.XmlResolver = null;
                             try
                             {
                                 // Each file's encoding is detected on its own, so the source and
                                 // target may differ.
-                                using (StreamReader streamReader = new StreamReader(fileSystemInfo1.FullName,
-                                           Utils.DetectEncodingUtf8OrAnsi(fileSystemInfo1.FullName)))
-                                    xmlDocument1.Load(streamReader);
-                                using (StreamReader streamReader = new StreamReader(fileSystemInfo2.FullName,
-                                           Utils.DetectEncodingUtf8OrAnsi(fileSystemInfo2.FullName)))
-                                    xmlDocument2.Load(streamReader);
+                                using (StreamReader streamReader = new StreamReader(sourceFile.FullName,
+                                           Utils.DetectEncodingUtf8OrAnsi(sourceFile.FullName)))
+                                    sourceDocument.Load(streamReader);
+                                using (StreamReader streamReader = new StreamReader(targetFile.FullName,
+                                           Utils.DetectEncodingUtf8OrAnsi(targetFile.FullName)))
+                                    targetDocument.Load(streamReader);
                             }
                             catch (Exception ex)
                             {
@@ -139,25 +139,25 @@ namespace InstInterface.InstallerActions
                                     // The same XPath is used on both documents. A node or
                                     // attribute missing on either side throws, is logged, and the
                                     // remaining parameters still run.
-                                    XmlNode xmlNode1 = xmlDocument1.SelectSingleNode(paras.NodeSearch);
-                                    XmlNode xmlNode2 = xmlDocument2.SelectSingleNode(paras.NodeSearch);
+                                    XmlNode sourceNode = sourceDocument.SelectSingleNode(paras.NodeSearch);
+                                    XmlNode targetNode = targetDocument.SelectSingleNode(paras.NodeSearch);
                                     if (string.IsNullOrEmpty(paras.AttributeName))
                                     {
                                         // Setting InnerText replaces all of the target node's
                                         // children with a single text node.
-                                        xmlNode2.InnerText = xmlNode1.InnerText;
+                                        targetNode.InnerText = sourceNode.InnerText;
                                         Logger.Write(string.Format("InfoXmlImportNodeCopied",
-                                            fileSystemInfo1.FullName, fileSystemInfo2.FullName,
-                                            paras.NodeSearch, xmlNode2.InnerText));
+                                            sourceFile.FullName, targetFile.FullName,
+                                            paras.NodeSearch, targetNode.InnerText));
                                     }
                                     else
                                     {
-                                        xmlNode2.Attributes[paras.AttributeName].Value =
-                                            xmlNode1.Attributes[paras.AttributeName].Value;
+                                        targetNode.Attributes[paras.AttributeName].Value =
+                                            sourceNode.Attributes[paras.AttributeName].Value;
                                         Logger.Write(string.Format("InfoXmlImportAttributeCopied",
-                                            fileSystemInfo1.FullName, fileSystemInfo2.FullName,
+                                            sourceFile.FullName, targetFile.FullName,
                                             paras.NodeSearch, paras.AttributeName,
-                                            xmlNode2.Attributes[paras.AttributeName].Value));
+                                            targetNode.Attributes[paras.AttributeName].Value));
                                     }
                                 }
                                 catch (Exception ex)
@@ -169,7 +169,7 @@ namespace InstInterface.InstallerActions
                             // The target is saved once, after all parameters, even if every copy
                             // failed. Save uses the encoding in the document's declaration, or
                             // UTF-8 when there is none.
-                            xmlDocument2.Save(fileSystemInfo2.FullName);
+                            targetDocument.Save(targetFile.FullName);
                         }
                     }
                 }
