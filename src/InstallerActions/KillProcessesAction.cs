@@ -20,7 +20,7 @@ namespace InstInterface.InstallerActions
         #region Properties
         public override string Name
         {
-            get { return Resources.TZipAction; }
+            get { return Resources.KillProcessesAction; }
         }
 
         public string WorkingDirectory

@@ -26,7 +26,7 @@ namespace InstInterface.InstallerActions
         #region Properties
         public override string Name
         {
-            get { return Resources.CADUnRegLibsAction; }
+            get { return Resources.RegisterDllAction; }
         }
 
         public string LibName
