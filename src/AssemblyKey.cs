@@ -5,7 +5,7 @@ internal static partial class AssemblyKey {
     private int high;
 
     internal KeyHolder() {
-      bo(0L);
+      SetValue(0L);
     }
   }
 
@@ -17,7 +17,7 @@ internal static partial class AssemblyKey {
     internal static int GetChecksum() {
       // This mixes the metadata tokens of several marker types. Adding, removing or reordering
       // those nested types changes their tokens, and so changes this value.
-      return l.bq(GetMetadataToken(typeof(FirstMarker)), l.bs(l.br(GetMetadataToken(typeof(SixthMarker)), GetMetadataToken(typeof(SecondMarker))), l.bs(GetMetadataToken(typeof(FourthMarker)) ^ 1986551794, SixthMarker.bx())));
+      return Mix.Xor(GetMetadataToken(typeof(FirstMarker)), Mix.MultiplyAdd(Mix.Add(GetMetadataToken(typeof(SixthMarker)), GetMetadataToken(typeof(SecondMarker))), Mix.MultiplyAdd(GetMetadataToken(typeof(FourthMarker)) ^ 1986551794, SixthMarker.GetFifthMarkerToken())));
     }
   }
 
@@ -54,7 +54,7 @@ internal static partial class AssemblyKey {
       return 0L;
     }
     lock (keyHolder) {
-      long result = keyHolder.bo();
+      long result = keyHolder.GetValue();
       // Zero means "not cached". If the final XOR ever gives 0, the key is recomputed on every
       // call instead of being stored.
       if (result == 0L) {
@@ -75,7 +75,7 @@ internal static partial class AssemblyKey {
         }
         data.AddRange(System.Text.Encoding.Unicode.GetBytes(assemblyName.Name));
         int typeToken = GetMetadataToken(typeof(AssemblyKey));
-        int markerValue = SecondMarker.bt();
+        int markerValue = SecondMarker.GetThirdMarkerToken();
         // The two tokens' bytes are interleaved in this fixed order. Any change to the order, or
         // to either token, gives a different key.
         data.Add((byte)(typeToken >> 8));
@@ -104,7 +104,7 @@ internal static partial class AssemblyKey {
         hash += hash << 30;
         result = (long)hash;
         result ^= 2911771518401979726L;
-        keyHolder.bo(result);
+        keyHolder.SetValue(result);
       }
       return result;
     }

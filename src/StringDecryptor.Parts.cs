@@ -1,10 +1,10 @@
 internal static partial class StringDecryptor {
   [System.Flags]
-  private enum d {
+  private enum StateFlags {
     Initialized = 1
   }
 
-  private static string be(int id, bool cacheResult) {
+  private static string Decrypt(int id, bool cacheResult) {
     // The encoded string table is not part of these sources, so nothing is decoded.
     string value = null;
     if (cacheResult) {

@@ -1,7 +1,7 @@
 internal static partial class StringDecryptor {
   private static System.Collections.Concurrent.ConcurrentDictionary<int, string> cache;
   private static byte[] publicKeyToken;
-  private static StringDecryptor.d flags;
+  private static StringDecryptor.StateFlags flags;
   private static int seed;
   private static int key;
   private static byte[] keyData;
@@ -13,7 +13,7 @@ internal static partial class StringDecryptor {
   static StringDecryptor() {
     cache = new System.Collections.Concurrent.ConcurrentDictionary<int, string>();
     seed += -1972336043;
-    flags |= StringDecryptor.d.Initialized;
+    flags |= StringDecryptor.StateFlags.Initialized;
   }
 
   [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -22,7 +22,7 @@ internal static partial class StringDecryptor {
     if (cache.TryGetValue(id, out value)) {
       return value;
     }
-    return be(id, true);
+    return Decrypt(id, true);
   }
 
   private static System.Reflection.AssemblyName GetAssemblyName(System.Reflection.Assembly assembly) {
