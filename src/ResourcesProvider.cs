@@ -28,8 +28,7 @@ namespace InstInterface
         {
             try
             {
-                object res = manager.GetObject(name);
-                return (byte[])res;
+                return (byte[])manager.GetObject(name);
             }
             catch (Exception ex)
             {
