@@ -65,7 +65,7 @@ namespace InstInterface.InstallerActions
         #endregion
 
         #region Private Methods
-        private bool copyLib(string path, string gamepath, string libname)
+        private bool copyLib(string path, string sourceDir, string libname)
         {
             var libs = new List<string>();
             libs.AddRange(Directory.GetFiles(path, libname, SearchOption.TopDirectoryOnly));
@@ -84,9 +84,9 @@ namespace InstInterface.InstallerActions
             //Copy lib
             try
             {
-                // Paths are joined by plain concatenation, so gamepath and path must end with a
+                // Paths are joined by plain concatenation, so sourceDir and path must end with a
                 // separator.
-                File.Copy(gamepath + libname, path + libname, true);
+                File.Copy(sourceDir + libname, path + libname, true);
             }
             catch (Exception exc)
             {

@@ -11,7 +11,7 @@ namespace InstInterface.Requirements
     {
         #region .prop
 
-        private string resService;
+        private string resourceName;
         /// <summary>
         /// Имя ресурса из сборки.
         /// </summary>
@@ -19,11 +19,11 @@ namespace InstInterface.Requirements
         {
             get
             {
-                return resService;
+                return resourceName;
             }
             set
             {
-                resService = value;
+                resourceName = value;
             }
         }
 
